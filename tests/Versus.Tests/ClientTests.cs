@@ -112,8 +112,9 @@ namespace Versus.Tests
             {
                 string file = Path.Combine(folder, "RobloxPlayerBeta.exe");
                 File.WriteAllBytes(file, Encoding.ASCII.GetBytes("MZ not signed"));
-                // The helper is the companion itself in its --verify-signature mode.
-                var info = new ProcessStartInfo(typeof(SignatureVerifier).Assembly.Location, "--verify-signature \"" + file + "\"")
+                // The helper is the companion itself in its --verify-signature mode (from the output
+                // folder: the test assemblies may run from shadow copies).
+                var info = new ProcessStartInfo(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "VersusCompanion.exe"), "--verify-signature \"" + file + "\"")
                 { UseShellExecute = false, RedirectStandardOutput = true };
                 SignatureResult answer;
                 using (var helper = Process.Start(info))
