@@ -46,8 +46,8 @@ internal sealed partial class MainForm : UiWindow
             Decorate(ActionButton("Download installer only", DownloadInstallerOnly, 236), UiIcon.Download),
             Decorate(ActionButton("Check official build", CheckOfficialBuildAsync, 206), UiIcon.Refresh)));
         card.Controls.Add(new UiRow(
-            Decorate(SimpleButton("Open official download page", delegate { OpenShell(AppPaths.DownloadPage); }, 256), UiIcon.Link),
-            Decorate(ActionButton("Choose player executable", ChoosePlayerExecutable, 244), UiIcon.Folder)));
+            Decorate(SimpleButton("Open official download page", delegate { OpenShell(AppPaths.DownloadPage); }, 290), UiIcon.Link),
+            Decorate(ActionButton("Choose player executable", ChoosePlayerExecutable, 270), UiIcon.Folder)));
         page.Controls.Add(card);
         UpdateProcessDetails();
         UpdateOfferedDetails();
