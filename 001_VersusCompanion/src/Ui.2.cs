@@ -14,6 +14,6 @@ namespace Versus.Companion {
 	{
 		None, Dashboard, Roblox, Aim, Overlay, Logs, Lab, Grid,
 		Play, Refresh, Export, Download, Folder, Link, Stop, Copy,
-		Chevron, Check, Info, Close, Timeline, Settings
+		Chevron, Check, Info, Close, Timeline, Settings, Warning
 	}
 }
