@@ -69,10 +69,10 @@ internal sealed partial class MainForm : UiWindow
 
     private async void CopyResults()
     {
-        await Perform("Copy results", _ => { CopyResultSummary(); return System.Threading.Tasks.Task.FromResult(0); });
+        await Run("Copy results", _ => { CopyResultSummary(); return System.Threading.Tasks.Task.FromResult(0); });
     }
 
-    private async System.Threading.Tasks.Task LoadGameCatalogue(System.Threading.CancellationToken token, bool announce)
+    private async System.Threading.Tasks.Task LoadBackendGameCatalogue(System.Threading.CancellationToken token, bool announce)
     {
         GameCatalogueFeed refreshed = await gameCatalogueClient.GetAsync(settings.RuntimeServerUrl, token);
         // The catalogue is fetched asynchronously, so the form may be closing by the time it
@@ -105,7 +105,7 @@ internal sealed partial class MainForm : UiWindow
         }
         try
         {
-            await LoadGameCatalogue(gameCatalogueLifetime.Token, false);
+            await LoadBackendGameCatalogue(gameCatalogueLifetime.Token, false);
         }
         catch (OperationCanceledException)
         {
