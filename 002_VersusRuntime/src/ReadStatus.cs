@@ -6,6 +6,7 @@ namespace Versus.Runtime
         /// Available marks success; every other value names why no data was returned.
         /// </summary>
         Available, Unsupported, AccessDenied, ProcessExited,
-        InvalidAddress, PartialRead, BuildMismatch, InvalidData, Busy, Disposed, Unavailable
+        InvalidAddress, PartialRead, BuildMismatch, InvalidData, Busy, Disposed, Unavailable,
+        WaitingForCharacter, PlatformUnavailable
     }
 }
