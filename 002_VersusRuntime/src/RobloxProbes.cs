@@ -92,8 +92,7 @@ namespace Versus.Runtime {
         public void Validate() {
             if (string.IsNullOrWhiteSpace(Id) || string.IsNullOrWhiteSpace(BuildFolder) || string.IsNullOrWhiteSpace(FileVersion)
                 || string.IsNullOrWhiteSpace(ImageFileName) || ImageSha256 == null || ImageSha256.Length != 64
-                || !ImageSha256.All(Uri.IsHexDigit)
-                || ImageSize < 0x1000) {
+                || !ImageSha256.All(Uri.IsHexDigit) || ImageSize < 0x1000) {
                 throw new InvalidDataException("Invalid profile identity.");
             }
             if (string.IsNullOrEmpty(DataModelJobName) || Encoding.UTF8.GetByteCount(DataModelJobName) > RobloxMemoryWalk.MaximumName) {
