@@ -9,7 +9,7 @@ internal sealed partial class MainForm : UiWindow
 {
     // The newest release of the last feed read, or null before any feed was read.
     private ReleaseEntry latestRelease;
-    private readonly Label releaseDetails = new Label { Font = Ui.Body, ForeColor = Ui.Text, BackColor = Ui.Surface, Height = Ui.S(48), AutoEllipsis = true };
+    private readonly Label releaseDetails = new Label { Font = Ui.Body, ForeColor = Ui.Text, BackColor = Ui.Surface, Height = Ui.S(66), AutoEllipsis = true };
     private readonly RichTextBox releaseNotes = new RichTextBox { ReadOnly = true, DetectUrls = false };
     private UiButton downloadReleaseButton;
     // This build's own notes, shown while the backend has not named a stable release.
