@@ -319,5 +319,8 @@ namespace Versus.Companion {
         [DataMember(Name = "catalogueVersion")] public string CatalogueVersion;
         [DataMember(Name = "generatedUtc")] public string GeneratedUtc;
         [DataMember(Name = "games")] public GameCatalogueEntry[] Games;
+        public bool Cached;
+        public bool ImageCached;
+        public DateTime? UpdatedUtc;
     }
 }
