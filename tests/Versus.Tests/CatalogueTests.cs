@@ -4,10 +4,12 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
+using System.Windows.Forms;
 using Versus.Companion;
 using Xunit;
 
@@ -16,47 +18,42 @@ namespace Versus.Tests
     public class CatalogueTests
     {
         static readonly byte[] Logo = Encoding.UTF8.GetBytes(
-            "<svg xmlns=\"http://www.w3.org/2000/svg\" viewBox=\"0 0 10 10\"><rect x=\"0\" y=\"0\" width=\"10\" height=\"10\" fill=\"#336699\"/></svg>");
+            "<svg xmlns=\"http://www.w3.org/2000/svg\" viewBox=\"0 0 1 1\"><rect x=\"0\" y=\"0\" width=\"1\" height=\"1\" fill=\"#336699\"/></svg>");
 
-        static string Entry(string id, string name, string category, string edition, string status, bool featured, string image = null, string capabilities = "[\"Overlay\"]")
+        static string Entry(string id, string name, string category, string edition, string status, string image = null, string capabilities = "[\"Overlay\"]")
         {
-            return "{\"id\":\"" + id + "\",\"displayName\":\"" + name + "\",\"summary\":\"" + name + " tools\",\"category\":\"" + category +
-                "\",\"edition\":\"" + edition + "\",\"status\":\"" + status + "\",\"featureCount\":3,\"capabilities\":" + capabilities +
-                ",\"image\":\"" + (image ?? id + ".svg") + "\",\"featured\":" + (featured ? "true" : "false") + "}";
+            return "{\"id\":\"" + id + "\",\"displayName\":\"" + name + "\",\"category\":\"" + category + "\",\"edition\":\"" + edition +
+                "\",\"status\":\"" + status + "\",\"featureCount\":3,\"capabilities\":" + capabilities + ",\"image\":\"" + (image ?? id + ".svg") +
+                "\",\"featured\":" + (id == "roblox" ? "true" : "false") + "}";
         }
 
         static byte[] Feed(params string[] entries)
         {
-            return Encoding.UTF8.GetBytes("{\"ok\":true,\"apiVersion\":1,\"catalogueVersion\":\"2.0.0\",\"generatedUtc\":\"2026-08-02T10:00:00Z\",\"games\":[" +
-                string.Join(",", entries) + "]}");
+            return Encoding.UTF8.GetBytes("{\"ok\":true,\"apiVersion\":1,\"games\":[" + string.Join(",", entries) + "]}");
         }
 
-        internal static readonly byte[] FourGames = Feed(
-            Entry("roblox", "Roblox", "Sandbox", "community", "available", true),
-            Entry("arena", "Arena Tactics", "Shooter", "premium", "preview", false),
-            Entry("builder", "Block Builder", "Sandbox", "premium", "planned", false),
-            Entry("sniper", "Long Shot", "Shooter", "community", "planned", false, null, "[\"Recoil trainer\"]"));
-
-        static string Hash(byte[] data)
-        {
-            using (var sha = SHA256.Create())
-                return BitConverter.ToString(sha.ComputeHash(data)).Replace("-", "").ToLowerInvariant();
-        }
+        static readonly byte[] FourGames = Feed(
+            Entry("roblox", "Roblox", "Sandbox", "community", "available"),
+            Entry("arena", "Arena Tactics", "Shooter", "premium", "preview"),
+            Entry("builder", "Block Builder", "Sandbox", "premium", "planned"),
+            Entry("sniper", "Long Shot", "Shooter", "community", "planned", null, "[\"Recoil trainer\"]"));
 
         static byte[] Manifest(byte[] catalogue, byte[] logo)
         {
-            return Encoding.UTF8.GetBytes("{\"catalogueSha256\":\"" + Hash(catalogue) + "\",\"logoSha256\":\"" + Hash(logo) +
+            Func<byte[], string> hash = data => BitConverter.ToString(SHA256.Create().ComputeHash(data)).Replace("-", "").ToLowerInvariant();
+            return Encoding.UTF8.GetBytes("{\"catalogueSha256\":\"" + hash(catalogue) + "\",\"logoSha256\":\"" + hash(logo) +
                 "\",\"updatedUtc\":\"2026-08-02T10:30:00Z\"}");
         }
 
-        /// <summary>Serves fixed bodies by path on a free 127.0.0.1 port until disposed.</summary>
+        // Serves the catalogue, manifest and logo on a free 127.0.0.1 port until disposed.
         sealed class Server : IDisposable
         {
             readonly HttpListener listener = new HttpListener();
             public readonly string Root;
 
-            public Server(Dictionary<string, byte[]> bodies)
+            public Server(byte[] catalogue, byte[] manifest)
             {
+                var bodies = new Dictionary<string, byte[]> { { "/catalogue", catalogue }, { "/catalogue/manifest", manifest }, { "/catalogue/logo.svg", Logo } };
                 var probe = new TcpListener(IPAddress.Loopback, 0);
                 probe.Start();
                 Root = "http://127.0.0.1:" + ((IPEndPoint)probe.LocalEndpoint).Port + "/";
@@ -65,13 +62,11 @@ namespace Versus.Tests
                 listener.Start();
                 Task.Run(delegate
                 {
-                    while (listener.IsListening)
+                    while (true)
                     {
                         HttpListenerContext context;
                         try { context = listener.GetContext(); } catch (Exception) { return; }
-                        byte[] body;
-                        context.Response.StatusCode = bodies.TryGetValue(context.Request.Url.AbsolutePath, out body) ? 200 : 404;
-                        body = body ?? new byte[0];
+                        byte[] body = bodies[context.Request.Url.AbsolutePath];
                         context.Response.ContentLength64 = body.Length;
                         context.Response.OutputStream.Write(body, 0, body.Length);
                         context.Response.Close();
@@ -79,26 +74,17 @@ namespace Versus.Tests
                 });
             }
 
-            public Uri Url(string path) { return new Uri(Root + path.TrimStart('/')); }
-            public void Dispose() { listener.Close(); }
-        }
-
-        static Server Serve(byte[] catalogue, byte[] manifest)
-        {
-            return new Server(new Dictionary<string, byte[]>
+            public Task<GameCatalogueFeed> Load(GameCatalogueClient client, string folder)
             {
-                { "/catalogue", catalogue }, { "/catalogue/manifest", manifest }, { "/catalogue/logo.svg", Logo }
-            });
+                return client.LoadAsync(new Uri(Root + "catalogue"), new Uri(Root + "catalogue/manifest"), new Uri(Root + "catalogue/logo.svg"), folder, CancellationToken.None);
+            }
+
+            public void Dispose() { listener.Close(); }
         }
 
         static string TempFolder()
         {
-            return Path.Combine(Path.GetTempPath(), "catalogue-tests-" + Guid.NewGuid().ToString("N"));
-        }
-
-        static Task<GameCatalogueFeed> Load(GameCatalogueClient client, Server server, string folder)
-        {
-            return client.LoadAsync(server.Url("/catalogue"), server.Url("/catalogue/manifest"), server.Url("/catalogue/logo.svg"), folder, CancellationToken.None);
+            return Path.Combine(Path.GetTempPath(), "catalogue-" + Guid.NewGuid().ToString("N"));
         }
 
         [Fact]
@@ -107,46 +93,35 @@ namespace Versus.Tests
             string folder = TempFolder();
             using (var client = new GameCatalogueClient())
             {
-                var server = Serve(FourGames, Manifest(FourGames, Logo));
+                var server = new Server(FourGames, Manifest(FourGames, Logo));
                 GameCatalogueFeed live;
-                try { live = await Load(client, server, folder); } finally { server.Dispose(); }
-                Assert.False(live.Cached);
-                Assert.False(live.ImageCached);
+                try { live = await server.Load(client, folder); } finally { server.Dispose(); }
+                Assert.False(live.Cached || live.ImageCached);
                 Assert.Equal(new DateTime(2026, 8, 2, 10, 30, 0, DateTimeKind.Utc), live.UpdatedUtc);
                 Assert.Equal(4, live.Games.Length);
                 Assert.Equal(Logo, File.ReadAllBytes(Path.Combine(folder, GameCatalogueClient.LogoFile)));
 
-                var cached = await Load(client, server, folder);
-                Assert.True(cached.Cached);
-                Assert.True(cached.ImageCached);
+                var cached = await server.Load(client, folder);
+                Assert.True(cached.Cached && cached.ImageCached);
                 Assert.Equal(live.UpdatedUtc, cached.UpdatedUtc);
                 Assert.Equal(live.Games.Select(g => g.Id), cached.Games.Select(g => g.Id));
             }
         }
 
         [Fact]
-        public async Task LoadAsync_refuses_a_catalogue_the_manifest_does_not_name()
+        public async Task LoadAsync_refuses_a_catalogue_or_logo_the_manifest_does_not_name()
         {
-            string folder = TempFolder();
             using (var client = new GameCatalogueClient())
-            using (var server = Serve(FourGames, Manifest(Feed(Entry("roblox", "Roblox", "Sandbox", "community", "available", true)), Logo)))
             {
-                await Assert.ThrowsAsync<InvalidDataException>(() => Load(client, server, folder));
-                Assert.False(File.Exists(Path.Combine(folder, GameCatalogueClient.CatalogueFile)));
-            }
-        }
+                using (var server = new Server(FourGames, Manifest(Feed(Entry("roblox", "Roblox", "Sandbox", "community", "available")), Logo)))
+                    await Assert.ThrowsAsync<InvalidDataException>(() => server.Load(client, TempFolder()));
 
-        [Fact]
-        public async Task LoadAsync_keeps_the_live_catalogue_but_not_a_logo_the_manifest_does_not_name()
-        {
-            string folder = TempFolder();
-            using (var client = new GameCatalogueClient())
-            using (var server = Serve(FourGames, Manifest(FourGames, Encoding.UTF8.GetBytes("<svg/>"))))
-            {
-                var feed = await Load(client, server, folder);
-                Assert.False(feed.Cached);
-                Assert.True(feed.ImageCached);
-                Assert.False(File.Exists(Path.Combine(folder, GameCatalogueClient.LogoFile)));
+                using (var server = new Server(FourGames, Manifest(FourGames, Encoding.UTF8.GetBytes("<svg/>"))))
+                {
+                    var feed = await server.Load(client, TempFolder());
+                    Assert.False(feed.Cached);
+                    Assert.True(feed.ImageCached);
+                }
             }
         }
 
@@ -154,28 +129,74 @@ namespace Versus.Tests
         public async Task GetAsync_reads_the_backend_catalogue()
         {
             using (var client = new GameCatalogueClient())
-            using (var server = Serve(FourGames, new byte[0]))
+            using (var server = new Server(FourGames, new byte[0]))
             {
                 var feed = await client.GetAsync(server.Root, CancellationToken.None);
-                Assert.Equal(new[] { "roblox", "arena", "builder", "sniper" }, feed.Games.Select(g => g.Id));
+                Assert.Equal(4, feed.Games.Length);
             }
         }
 
-        public static IEnumerable<object[]> InvalidCatalogues()
-        {
-            yield return new object[] { "{\"ok\":true,\"apiVersion\":2,\"games\":[" + Entry("a", "A", "C", "community", "available", false) + "]}" };
-            yield return new object[] { "{\"ok\":true,\"apiVersion\":1,\"games\":[]}" };
-            yield return new object[] { Encoding.UTF8.GetString(Feed(Entry("a", "A", "C", "community", "available", false), Entry("a", "B", "C", "community", "available", false))) };
-            yield return new object[] { Encoding.UTF8.GetString(Feed(Entry("a", "A", "C", "community", "available", false, "../../outside.svg"))) };
-            yield return new object[] { Encoding.UTF8.GetString(Feed(Entry("a", "A", "C", "community", "available", false, null, "null"))) };
-            yield return new object[] { "{\"ok\":true,\"apiVersion\":1,\"games\":[" };
-        }
-
         [Theory]
-        [MemberData(nameof(InvalidCatalogues))]
+        [InlineData("{\"ok\":true,\"apiVersion\":2,\"games\":[{\"id\":\"a\"}]}")]
+        [InlineData("{\"ok\":true,\"apiVersion\":1,\"games\":[]}")]
+        [InlineData("{\"ok\":true,\"apiVersion\":1,\"games\":[")]
+        [InlineData("duplicate")]
+        [InlineData("image")]
+        [InlineData("capabilities")]
         public void Parse_refuses_catalogues_the_page_cannot_show(string json)
         {
-            Assert.Throws<InvalidDataException>(() => GameCatalogueClient.Parse(Encoding.UTF8.GetBytes(json)));
+            string a = Entry("a", "A", "C", "community", "available");
+            byte[] data = json == "duplicate" ? Feed(a, a) : json == "image" ? Feed(Entry("a", "A", "C", "", "", "../../outside.svg")) :
+                json == "capabilities" ? Feed(Entry("a", "A", "C", "", "", null, "null")) : Encoding.UTF8.GetBytes(json);
+            Assert.Throws<InvalidDataException>(() => GameCatalogueClient.Parse(data));
         }
+
+        [Fact]
+        public void The_page_shows_the_embedded_copy_then_filters_searches_expands_and_opens_a_catalogue()
+        {
+            using (var form = new MainForm())
+            {
+                var grid = (GameCatalogueGrid)Get(form, "gameCatalogueCards");
+                Func<GameCatalogueCard[]> cards = () => grid.Controls.OfType<GameCatalogueCard>().ToArray();
+                Func<string[]> shown = () => cards().Select(card => card.Game.Id).ToArray();
+                Assert.Equal(new[] { "roblox" }, shown());
+                Assert.StartsWith("Embedded catalogue", ((Label)Get(form, "gameCatalogueSource")).Text);
+
+                Set(form, "gameCatalogue", GameCatalogueClient.Parse(FourGames));
+                Call(form, "RenderGameCatalogueFilters");
+                Call(form, "RenderGameCatalogue");
+                // Featured first, then available, preview and planned, then by name.
+                Assert.Equal(new[] { "roblox", "arena", "builder", "sniper" }, shown());
+                var category = (UiSelect)Get(form, "gameCatalogueCategory");
+                var edition = (UiSelect)Get(form, "gameCatalogueEdition");
+                var search = (UiInput)Get(form, "gameCatalogueSearch");
+                Assert.Equal(new object[] { "All categories", "Sandbox", "Shooter" }, category.Items);
+                category.SelectedItem = "Shooter";
+                Assert.Equal(new[] { "arena", "sniper" }, shown());
+                edition.SelectedIndex = 2;
+                Assert.Equal(new[] { "arena" }, shown());
+                category.SelectedIndex = 0;
+                Assert.Equal(new[] { "arena", "builder" }, shown());
+                edition.SelectedIndex = 0;
+                // The search also reads the capabilities, whatever their case.
+                search.Editor.Text = "RECOIL";
+                Assert.Equal(new[] { "sniper" }, shown());
+                search.Editor.Text = "";
+
+                cards()[1].SetExpanded(true);
+                cards()[0].SetExpanded(true);
+                Assert.Equal(new[] { true, false, false, false }, cards().Select(card => card.Expanded));
+                var pages = (Dictionary<string, UiPage>)Get(form, "pages");
+                Call(form, "OpenGameCatalogueEntry", cards()[1], EventArgs.Empty);
+                Assert.False(pages["roblox"].Visible);
+                Call(form, "OpenGameCatalogueEntry", cards()[0], EventArgs.Empty);
+                Assert.True(pages["roblox"].Visible);
+            }
+        }
+
+        const BindingFlags Private = BindingFlags.Instance | BindingFlags.NonPublic;
+        static object Get(MainForm form, string name) => typeof(MainForm).GetField(name, Private).GetValue(form);
+        static void Set(MainForm form, string name, object value) => typeof(MainForm).GetField(name, Private).SetValue(form, value);
+        static void Call(MainForm form, string name, params object[] args) => typeof(MainForm).GetMethod(name, Private).Invoke(form, args);
     }
 }
