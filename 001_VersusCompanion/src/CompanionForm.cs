@@ -59,7 +59,7 @@ public static string Classify(string text){
  return "Other";
 }
 }
-internal sealed class LogBatch{public long BytesRead;public bool Changed;public string File="",Notice="";public List<LogRow>Rows=new List<LogRow>();}
+internal sealed class LogBatch{public long BytesRead;public bool Changed;public string File="",Notice="";public List<LogRow>Rows=new List<LogRow>();public string[]Lines=>Rows.Select(row=>row.ToString()).ToArray();}
 internal sealed class LogTailer{
 /// <summary>
 /// SelectFile with null or empty returns to automatic selection. Clearing active forces a reset on
@@ -81,8 +81,8 @@ public LogBatch Poll(string folder){lock(gate){var batch=new LogBatch();try{
  if(!info.Exists){batch.Notice="Selected log is no longer present.";return batch;}
  // A different path, a recreated file or a file shorter than the offset restarts reading. Files
  // over 256 KiB (262144 bytes) start at their last 256 KiB, and the partial first line there is
- // skipped.
- if(!string.Equals(active,selected,StringComparison.OrdinalIgnoreCase)||created!=info.CreationTimeUtc||info.Length<offset){active=selected;created=info.CreationTimeUtc;Reset();batch.Changed=true;if(info.Length>262144){offset=info.Length-262144;skipUntilNewline=true;}batch.Notice="Reading existing tail as history; log is not proven to belong to the selected PID.";}
+ // skipped. Only Windows keeps a creation time: mono elsewhere moves it on every append.
+ if(!string.Equals(active,selected,StringComparison.OrdinalIgnoreCase)||created!=info.CreationTimeUtc&&Environment.OSVersion.Platform==PlatformID.Win32NT||info.Length<offset){active=selected;created=info.CreationTimeUtc;Reset();batch.Changed=true;if(info.Length>262144){offset=info.Length-262144;skipUntilNewline=true;}batch.Notice="Reading existing tail as history; log is not proven to belong to the selected PID.";}
  batch.File=active;
  // At most 256 KiB is read per poll, so a large backlog is spread over several polls.
  using(var stream=new FileStream(active,FileMode.Open,FileAccess.Read,FileShare.ReadWrite|FileShare.Delete)){if(offset>stream.Length){Reset();batch.Changed=true;}stream.Position=offset;var input=new byte[65536];var output=new char[Encoding.UTF8.GetMaxCharCount(input.Length)];var remaining=Math.Min(262144,stream.Length-offset);

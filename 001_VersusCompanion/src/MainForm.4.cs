@@ -55,6 +55,7 @@ internal sealed partial class MainForm : UiWindow
             lastLogNotice = batch.Notice;
             AddEvent(batch.Notice);
         }
+        detector.Detect(batch).ForEach(warning => AddEvent("Compatibility warning: " + warning));
         // Sizes are shown in KiB with one decimal, e.g. 1536 bytes gives "1.5 KiB".
         logDetails.Text = LogPresentation.Safe(activeLog.Length == 0 ? "Waiting for a Roblox log file." : activeLog) + "\n" + lastMarker + "\n" + (totalLogBytes / 1024d).ToString("0.0") + " KiB read  ·  Local log";
         tooltips.SetToolTip(logDetails, logDetails.Text + "\n" + LogPresentation.Safe(batch.Notice));
