@@ -30,6 +30,8 @@ internal sealed partial class MainForm : UiWindow
         var card = new UiCard("Player log");
         card.Controls.Add(FieldLabel("Follows the newest Roblox player log in the log folder, one classified row per line. Importing a file shows that file instead until a folder is chosen again."));
         logDetails = FieldLabel("Waiting for a Roblox log file.\n" + lastMarker + "\n0.0 KiB read");
+        logDetails.Height = Ui.S(64);
+        logDetails.ForeColor = Ui.Muted;
         card.Controls.Add(logDetails);
         pauseLogView.CheckedChanged += delegate
         {
@@ -67,7 +69,7 @@ internal sealed partial class MainForm : UiWindow
     {
         if (pauseLogView.Checked)
         {
-            pauseLogView.Text = "Paused  ·  " + pendingLogRows + " new rows waiting";
+            pauseLogView.Text = "Paused  ·  " + pendingLogRows + (pendingLogRows == 1 ? " new row waiting" : " new rows waiting");
             return;
         }
         pauseLogView.Text = "Pause the view";
