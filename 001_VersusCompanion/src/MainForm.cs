@@ -323,11 +323,14 @@ namespace Versus.Companion
             Field(card, "Detected process", processes);
             card.Controls.Add(liveClientDetails);
             card.Controls.Add(liveMemoryDetails);
+            card.Controls.Add(liveBoundaryDetails);
             card.Controls.Add(new UiRow(
                 Decorate(this.ActionButton("Refresh client", delegate (CancellationToken token) { return RefreshLiveTestNow(token); }, 170), UiIcon.Refresh, true),
                 Decorate(this.SimpleButton("Focus Roblox", delegate { FocusLiveRoblox(); }, 158), UiIcon.Roblox),
-                Decorate(this.SimpleButton("Copy result", delegate { CopyLiveTestResult(); }, 148), UiIcon.Copy)));
+                Decorate(this.SimpleButton("Copy result", delegate { CopyLiveTestResult(); }, 148), UiIcon.Copy),
+                Decorate(this.ActionButton("Verify build memory", delegate (CancellationToken token) { return VerifyBuildMemory(token); }, 200), UiIcon.Check)));
             card.Controls.Add(this.FieldLabel("Optional verification remains read-only and fails closed when the installed build is not supported."));
+            card.Controls.Add(new UiOutput(liveTestBox = new RichTextBox { ReadOnly = true, WordWrap = false }, "No live test result yet.", 320));
 
             page.Controls.Add(card);
             RefreshLiveTest();
@@ -336,14 +339,14 @@ namespace Versus.Companion
         private async Task RefreshLiveTestNow(CancellationToken token)
         {
             SetOperation("Refreshing the real Roblox client…");
-            var scan = ScanProcesses();
+            var scan = ProcessService.Scan(settings.PlayerPath);
             // The scan runs synchronously. If the form is closing or the page was never built,
             // nothing is stored.
             if (token.IsCancellationRequested || closing || liveTestBox == null)
                 return;
             this.scan = scan;
             processes.SetItems(scan.Processes);
-            await ReadLogsAsync(settings.LogFolder).ConfigureAwait(false);
+            await PollLogs().ConfigureAwait(false);
             if (token.IsCancellationRequested || closing || liveTestBox == null)
                 return;
             RefreshLiveTest();
