@@ -7,6 +7,9 @@ using System.Windows.Forms;
 using Versus.Companion;
 using Xunit;
 
+// The window tests share one message loop and the user's settings folder, so tests run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace Versus.Tests
 {
     public class FrameTests
