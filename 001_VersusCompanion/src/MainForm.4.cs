@@ -55,6 +55,7 @@ internal sealed partial class MainForm : UiWindow
             lastLogNotice = batch.Notice;
             AddEvent(batch.Notice);
         }
+        detector.Detect(batch).ForEach(warning => AddEvent("Compatibility warning: " + warning));
         // Sizes are shown in KiB with one decimal, e.g. 1536 bytes gives "1.5 KiB".
         logDetails.Text = LogPresentation.Safe(activeLog.Length == 0 ? "Waiting for a Roblox log file." : activeLog) + "\n" + lastMarker + "\n" + (totalLogBytes / 1024d).ToString("0.0") + " KiB read  ·  Local log";
         tooltips.SetToolTip(logDetails, logDetails.Text + "\n" + LogPresentation.Safe(batch.Notice));
@@ -69,10 +70,10 @@ internal sealed partial class MainForm : UiWindow
 
     private async void CopyResults()
     {
-        await Perform("Copy results", _ => { CopyResultSummary(); return System.Threading.Tasks.Task.FromResult(0); });
+        await Run("Copy results", _ => { CopyResultSummary(); return System.Threading.Tasks.Task.FromResult(0); });
     }
 
-    private async System.Threading.Tasks.Task LoadGameCatalogue(System.Threading.CancellationToken token, bool announce)
+    private async System.Threading.Tasks.Task LoadBackendGameCatalogue(System.Threading.CancellationToken token, bool announce)
     {
         GameCatalogueFeed refreshed = await gameCatalogueClient.GetAsync(settings.RuntimeServerUrl, token);
         // The catalogue is fetched asynchronously, so the form may be closing by the time it
@@ -105,7 +106,7 @@ internal sealed partial class MainForm : UiWindow
         }
         try
         {
-            await LoadGameCatalogue(gameCatalogueLifetime.Token, false);
+            await LoadBackendGameCatalogue(gameCatalogueLifetime.Token, false);
         }
         catch (OperationCanceledException)
         {
