@@ -21,12 +21,12 @@ internal sealed partial class MainForm : UiWindow
         var card = new UiCard("Updates");
         releaseDetails.Text = "Installed: " + AppPaths.AppVersion + "  |  Backend stable: not checked yet\nCheck for updates to compare this build with the backend's stable release.";
         card.Controls.Add(releaseDetails);
-        card.Controls.Add(new UiOutput(releaseNotes, "No release notes.", 150));
+        card.Controls.Add(new UiOutput(releaseNotes, "No release notes.", 130));
         // Not an action button: Run re-enables every action button when it ends, and this one stays
         // enabled only while a newer release with a package is known.
-        downloadReleaseButton = Decorate(SimpleButton("Download update", async delegate { await Run("Download update", DownloadReleaseAsync); }, 178), UiIcon.Download);
+        downloadReleaseButton = Decorate(SimpleButton("Download update", async delegate { await Run("Download update", DownloadReleaseAsync); }, 206), UiIcon.Download);
         card.Controls.Add(new UiRow(
-            Decorate(ActionButton("Check for updates", delegate (CancellationToken token) { return LoadReleaseFeed(token, true); }, 184), UiIcon.Refresh, true),
+            Decorate(ActionButton("Check for updates", delegate (CancellationToken token) { return LoadReleaseFeed(token, true); }, 206), UiIcon.Refresh, true),
             downloadReleaseButton));
         card.Controls.Add(FieldLabel("A download is kept only when its size, SHA-256 and content match the feed; its folder opens afterwards. Nothing is installed for you."));
         page.Controls.Add(card);
