@@ -15,14 +15,14 @@ using Xunit;
 
 namespace Versus.Tests
 {
-    public class CatalogueTests
+    public class CatalogueTests : IDisposable
     {
         static readonly byte[] Logo = Encoding.UTF8.GetBytes(
             "<svg xmlns=\"http://www.w3.org/2000/svg\" viewBox=\"0 0 1 1\"><rect x=\"0\" y=\"0\" width=\"1\" height=\"1\" fill=\"#336699\"/></svg>");
 
-        static string Entry(string id, string name, string category, string edition, string status, string image = null, string capabilities = "[\"Overlay\"]")
+        static string Entry(string id, string category, string edition, string status, string image = null, string capabilities = "[\"Overlay\"]")
         {
-            return "{\"id\":\"" + id + "\",\"displayName\":\"" + name + "\",\"category\":\"" + category + "\",\"edition\":\"" + edition +
+            return "{\"id\":\"" + id + "\",\"displayName\":\"" + id + "\",\"category\":\"" + category + "\",\"edition\":\"" + edition +
                 "\",\"status\":\"" + status + "\",\"featureCount\":3,\"capabilities\":" + capabilities + ",\"image\":\"" + (image ?? id + ".svg") +
                 "\",\"featured\":" + (id == "roblox" ? "true" : "false") + "}";
         }
@@ -33,10 +33,10 @@ namespace Versus.Tests
         }
 
         static readonly byte[] FourGames = Feed(
-            Entry("roblox", "Roblox", "Sandbox", "community", "available"),
-            Entry("arena", "Arena Tactics", "Shooter", "premium", "preview"),
-            Entry("builder", "Block Builder", "Sandbox", "premium", "planned"),
-            Entry("sniper", "Long Shot", "Shooter", "community", "planned", null, "[\"Recoil trainer\"]"));
+            Entry("roblox", "Sandbox", "community", "available"),
+            Entry("arena", "Shooter", "premium", "preview"),
+            Entry("builder", "Sandbox", "premium", "planned"),
+            Entry("sniper", "Shooter", "community", "planned", null, "[\"Recoil trainer\"]"));
 
         static byte[] Manifest(byte[] catalogue, byte[] logo)
         {
@@ -82,15 +82,18 @@ namespace Versus.Tests
             public void Dispose() { listener.Close(); }
         }
 
-        static string TempFolder()
+        // xunit makes one instance, and folder, per test.
+        readonly string folder = Path.Combine(Path.GetTempPath(), "versus-catalogue-" + Guid.NewGuid().ToString("N"));
+
+        public void Dispose()
         {
-            return Path.Combine(Path.GetTempPath(), "catalogue-" + Guid.NewGuid().ToString("N"));
+            if (Directory.Exists(folder))
+                Directory.Delete(folder, true);
         }
 
         [Fact]
         public async Task LoadAsync_keeps_the_live_copy_and_falls_back_to_it_when_the_server_stops()
         {
-            string folder = TempFolder();
             using (var client = new GameCatalogueClient())
             {
                 var server = new Server(FourGames, Manifest(FourGames, Logo));
@@ -113,12 +116,12 @@ namespace Versus.Tests
         {
             using (var client = new GameCatalogueClient())
             {
-                using (var server = new Server(FourGames, Manifest(Feed(Entry("roblox", "Roblox", "Sandbox", "community", "available")), Logo)))
-                    await Assert.ThrowsAsync<InvalidDataException>(() => server.Load(client, TempFolder()));
+                using (var server = new Server(FourGames, Manifest(Logo, Logo)))
+                    await Assert.ThrowsAsync<InvalidDataException>(() => server.Load(client, folder));
 
                 using (var server = new Server(FourGames, Manifest(FourGames, Encoding.UTF8.GetBytes("<svg/>"))))
                 {
-                    var feed = await server.Load(client, TempFolder());
+                    var feed = await server.Load(client, folder);
                     Assert.False(feed.Cached);
                     Assert.True(feed.ImageCached);
                 }
@@ -145,9 +148,9 @@ namespace Versus.Tests
         [InlineData("capabilities")]
         public void Parse_refuses_catalogues_the_page_cannot_show(string json)
         {
-            string a = Entry("a", "A", "C", "community", "available");
-            byte[] data = json == "duplicate" ? Feed(a, a) : json == "image" ? Feed(Entry("a", "A", "C", "", "", "../../outside.svg")) :
-                json == "capabilities" ? Feed(Entry("a", "A", "C", "", "", null, "null")) : Encoding.UTF8.GetBytes(json);
+            string a = Entry("a", "C", "", "");
+            byte[] data = json == "duplicate" ? Feed(a, a) : json == "image" ? Feed(Entry("a", "C", "", "", "../../outside.svg")) :
+                json == "capabilities" ? Feed(Entry("a", "C", "", "", null, "null")) : Encoding.UTF8.GetBytes(json);
             Assert.Throws<InvalidDataException>(() => GameCatalogueClient.Parse(data));
         }
 
@@ -165,7 +168,7 @@ namespace Versus.Tests
                 Set(form, "gameCatalogue", GameCatalogueClient.Parse(FourGames));
                 Call(form, "RenderGameCatalogueFilters");
                 Call(form, "RenderGameCatalogue");
-                // Featured first, then available, preview and planned, then by name.
+                // Featured, then by status, then by name.
                 Assert.Equal(new[] { "roblox", "arena", "builder", "sniper" }, shown());
                 var category = (UiSelect)Get(form, "gameCatalogueCategory");
                 var edition = (UiSelect)Get(form, "gameCatalogueEdition");
@@ -186,11 +189,12 @@ namespace Versus.Tests
                 cards()[1].SetExpanded(true);
                 cards()[0].SetExpanded(true);
                 Assert.Equal(new[] { true, false, false, false }, cards().Select(card => card.Expanded));
-                var pages = (Dictionary<string, UiPage>)Get(form, "pages");
+                // Not shown: the navigation button tells the open page.
+                var roblox = ((Dictionary<string, UiButton>)Get(form, "navigation"))["roblox"];
                 Call(form, "OpenGameCatalogueEntry", cards()[1], EventArgs.Empty);
-                Assert.False(pages["roblox"].Visible);
+                Assert.False(roblox.Selected);
                 Call(form, "OpenGameCatalogueEntry", cards()[0], EventArgs.Empty);
-                Assert.True(pages["roblox"].Visible);
+                Assert.True(roblox.Selected);
             }
         }
 
