@@ -73,7 +73,11 @@ internal sealed partial class MainForm : UiWindow
             return;
         }
         pauseLogView.Text = "Pause the view";
-        logView.Lines = logRows.Skip(Math.Max(0, logRows.Count - 800)).Select(row => row.ToString()).ToArray();
+        // Each row shows the client's event time, its class, module and message. Every line ends
+        // in a line break, so the caret below sits at the start of a line and the view does not
+        // scroll sideways.
+        logView.Text = string.Concat(logRows.Skip(Math.Max(0, logRows.Count - 800)).Select(LogPresentation.Describe).Select(entry =>
+            entry.Time + "  [" + (entry.Row.Historical ? "history / " : "") + entry.Row.Category + "]  " + (entry.Module.Length > 0 ? entry.Module + ": " : "") + entry.Message + "\n"));
         logView.SelectionStart = logView.TextLength;
         logView.ScrollToCaret();
     }
