@@ -56,7 +56,11 @@ namespace Versus.Tests
         {
             if (pid != 0)
                 typeof(MainForm).GetField("selectedPid", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(form, pid);
-            ((Task)Call(form, "ScanAsync")).GetAwaiter().GetResult();
+            // The form's controls post ScanAsync's continuation to this thread's message queue.
+            var scan = (Task)Call(form, "ScanAsync");
+            while (!scan.IsCompleted)
+                Application.DoEvents();
+            scan.GetAwaiter().GetResult();
             Call(form, "RefreshLiveTest");
             return Get<RichTextBox>(form, "liveTestBox").Text;
         }
