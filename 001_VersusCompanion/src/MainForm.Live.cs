@@ -56,7 +56,7 @@ namespace Versus.Companion
                 Font = Ui.Body,
                 ForeColor = Ui.Muted,
                 BackColor = Ui.Surface,
-                Height = Ui.S(10 + 22 * lines)
+                Height = Ui.S(8 + 18 * lines)
             };
         }
 

@@ -328,7 +328,7 @@ namespace Versus.Companion
                 Decorate(this.ActionButton("Refresh client", delegate (CancellationToken token) { return RefreshLiveTestNow(token); }, 170), UiIcon.Refresh, true),
                 Decorate(this.SimpleButton("Focus Roblox", delegate { FocusLiveRoblox(); }, 158), UiIcon.Roblox),
                 Decorate(this.SimpleButton("Copy result", delegate { CopyLiveTestResult(); }, 148), UiIcon.Copy),
-                Decorate(this.ActionButton("Verify build memory", delegate (CancellationToken token) { return VerifyBuildMemory(token); }, 200), UiIcon.Check)));
+                Decorate(this.ActionButton("Verify build memory", delegate (CancellationToken token) { return VerifyBuildMemory(token); }, 230), UiIcon.Check)));
             card.Controls.Add(this.FieldLabel("Optional verification remains read-only and fails closed when the installed build is not supported."));
             card.Controls.Add(new UiOutput(liveTestBox = new RichTextBox { ReadOnly = true, WordWrap = false }, "No live test result yet.", 320));
 
