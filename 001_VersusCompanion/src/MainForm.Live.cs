@@ -108,10 +108,9 @@ namespace Versus.Companion
                 }
                 catch (Exception)
                 {
-                    current = "unavailable";
+                    current = "unknown";
                 }
-                running = "PID " + snapshot.Pid + " runs at " + current +
-                    (PriorityIdentity(snapshot) == appliedPriorityIdentity ? " (applied by the companion)." : ".");
+                running = "PID " + snapshot.Pid + " runs at " + current + " priority.";
             }
             robloxPerformanceDetails.Text = Privacy.Redact(
                 "Settings file  " + file + "\n" +

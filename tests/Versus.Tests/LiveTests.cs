@@ -117,7 +117,7 @@ namespace Versus.Tests
                 LiveForm.Tick(form, client.Process.Id);
                 client.Process.Refresh();
                 Assert.Equal(ProcessPriorityClass.AboveNormal, client.Process.PriorityClass);
-                Assert.Contains("(applied by the companion)", LiveForm.Get<Label>(form, "robloxPerformanceDetails").Text);
+                Assert.Contains("runs at AboveNormal priority.", LiveForm.Get<Label>(form, "robloxPerformanceDetails").Text);
             }
         }
 
