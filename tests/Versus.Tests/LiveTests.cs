@@ -56,7 +56,11 @@ namespace Versus.Tests
         {
             if (pid != 0)
                 typeof(MainForm).GetField("selectedPid", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(form, pid);
-            ((Task)Call(form, "ScanAsync")).GetAwaiter().GetResult();
+            // The form's controls post ScanAsync's continuation to this thread's message queue.
+            var scan = (Task)Call(form, "ScanAsync");
+            while (!scan.IsCompleted)
+                Application.DoEvents();
+            scan.GetAwaiter().GetResult();
             Call(form, "RefreshLiveTest");
             return Get<RichTextBox>(form, "liveTestBox").Text;
         }
@@ -113,7 +117,7 @@ namespace Versus.Tests
                 LiveForm.Tick(form, client.Process.Id);
                 client.Process.Refresh();
                 Assert.Equal(ProcessPriorityClass.AboveNormal, client.Process.PriorityClass);
-                Assert.Contains("(applied by the companion)", LiveForm.Get<Label>(form, "robloxPerformanceDetails").Text);
+                Assert.Contains("runs at AboveNormal priority.", LiveForm.Get<Label>(form, "robloxPerformanceDetails").Text);
             }
         }
 
