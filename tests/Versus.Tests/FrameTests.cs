@@ -7,8 +7,9 @@ using System.Windows.Forms;
 using Versus.Companion;
 using Xunit;
 
-// The window tests share one message loop and the user's settings folder, so tests run one at a time.
-[assembly: CollectionBehavior(DisableTestParallelization = true)]
+// The window tests share one message loop, which belongs to one thread, and the user's settings
+// folder, so tests run one at a time on a single thread.
+[assembly: CollectionBehavior(DisableTestParallelization = true, MaxParallelThreads = 1)]
 
 namespace Versus.Tests
 {
