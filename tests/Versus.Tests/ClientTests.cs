@@ -140,6 +140,10 @@ namespace Versus.Tests
         public void LaunchRefusesAnInstallationWhoseSignatureIsNotApproved()
         {
             string folder = TempFolder();
+            // As under Application.Run, the form's awaits continue on this thread's message loop,
+            // which the loop below pumps; whatever context the test runner set is put back after.
+            SynchronizationContext runner = SynchronizationContext.Current;
+            SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
             try
             {
                 string player = Path.Combine(folder, "RobloxPlayerBeta.exe");
@@ -164,6 +168,7 @@ namespace Versus.Tests
             }
             finally
             {
+                SynchronizationContext.SetSynchronizationContext(runner);
                 Directory.Delete(folder, true);
             }
         }
