@@ -11,8 +11,9 @@ namespace Versus.Companion
 {
     /// <summary>
     /// The lab's test target. It owns an unmanaged buffer laid out by the versus.demo.v1 schema and
-    /// rewrites the whole block under a seqlock, holding SyncRoot, whenever a value changes or the
-    /// heartbeat ticks. Readers share SyncRoot through OwnedBufferReader.
+    /// rewrites the whole block under a seqlock, holding SyncRoot, whenever a value changes. The
+    /// heartbeat advances on a pool-thread timer under the same lock. Readers share SyncRoot through
+    /// OwnedBufferReader.
     /// </summary>
     internal sealed class DemoWindow : UiWindow
     {
@@ -26,7 +27,7 @@ namespace Versus.Companion
         public readonly UiInput PositionY = new UiInput(new TextBox { Text = "0", AccessibleName = "Position Y" });
         public readonly UiInput PositionZ = new UiInput(new TextBox { Text = "0", AccessibleName = "Position Z" });
         private readonly Label status = new Label { AutoSize = false, Height = Ui.S(48), Font = Ui.Small, ForeColor = Ui.Muted, BackColor = Ui.Surface };
-        private readonly System.Windows.Forms.Timer heartbeatTimer = new System.Windows.Forms.Timer { Interval = 250 };
+        private readonly System.Threading.Timer heartbeatTimer;
         private IntPtr buffer;
         private long heartbeat;
         private int sequence;
@@ -58,9 +59,8 @@ namespace Versus.Companion
             PositionX.Editor.TextChanged += delegate { Write(); };
             PositionY.Editor.TextChanged += delegate { Write(); };
             PositionZ.Editor.TextChanged += delegate { Write(); };
-            heartbeatTimer.Tick += delegate { heartbeat++; Write(); };
             Write();
-            heartbeatTimer.Start();
+            heartbeatTimer = new System.Threading.Timer(delegate { Beat(); }, null, 250, 250);
         }
 
         /// <summary>Start of the owned block, the root address DemoAdapter reads from.</summary>
@@ -125,7 +125,22 @@ namespace Versus.Companion
                 Put("sequence", "int32", BitConverter.GetBytes(sequence));
             }
             status.Text = string.Format(CultureInfo.InvariantCulture,
-                "Speed {0}  ·  heartbeat {1}  ·  sequence {2}\nPID {3}  ·  session {4}", SpeedSlider.Value, heartbeat, sequence, Pid, Session);
+                "Speed {0}  ·  heartbeat every 250 ms\nPID {1}  ·  session {2}", SpeedSlider.Value, Pid, Session);
+        }
+
+        private void Beat()
+        {
+            lock (SyncRoot)
+            {
+                if (buffer == IntPtr.Zero)
+                    return;
+                heartbeat++;
+                sequence++;
+                Put("sequence", "int32", BitConverter.GetBytes(sequence));
+                Put("heartbeat", "int64", BitConverter.GetBytes(heartbeat));
+                sequence++;
+                Put("sequence", "int32", BitConverter.GetBytes(sequence));
+            }
         }
 
         private static float Parse(UiInput input, float last)

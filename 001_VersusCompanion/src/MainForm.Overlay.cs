@@ -6,7 +6,7 @@ namespace Versus.Companion
 {
     internal sealed partial class MainForm : UiWindow
     {
-        private static readonly object[] OverlayAccentNames = { "Mint", "Violet", "Amber", "Sky" };
+        private static readonly object[] OverlayAccentNames = { "Emerald", "Sky", "Violet", "Amber", "Pink" };
         private static readonly object[] OverlayAnchorNames = { "Top left", "Top right", "Bottom left", "Bottom right" };
         private UiOverlayPreview overlayPreview;
         private Label overlayDetails;

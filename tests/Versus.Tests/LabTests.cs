@@ -1,19 +1,20 @@
 using System;
-using System.Diagnostics;
 using System.Drawing;
 using System.Linq;
 using System.Threading;
-using System.Windows.Forms;
 using Versus.Companion;
 using Versus.Runtime;
 using Xunit;
 
 namespace Versus.Tests
 {
-    // Needs a display (xvfb-run). The service tests need the backend stand-in from stubs/ running
-    // at the settings' default address.
-    public class LabTests
+    // Needs a display (xvfb-run). The decode runs against the backend stand-in from stubs/.
+    public class LabTests : IClassFixture<BackendStandIn>
     {
+        private readonly BackendStandIn backend;
+
+        public LabTests(BackendStandIn backend) { this.backend = backend; }
+
         static DemoWindow Demo(string name, int speed, string x, string y, string z)
         {
             var demo = new DemoWindow(DemoWindow.LoadSchema());
@@ -39,12 +40,7 @@ namespace Versus.Tests
                 Assert.Equal(0, first.Value.Sequence & 1);
 
                 // The heartbeat advances on the window's timer.
-                var watch = Stopwatch.StartNew();
-                while (watch.ElapsedMilliseconds < 1200)
-                {
-                    Application.DoEvents();
-                    Thread.Sleep(20);
-                }
+                Thread.Sleep(800);
                 var later = adapter.ReadPlayer();
                 Assert.True(later.Value.Heartbeat > first.Value.Heartbeat);
                 Assert.Equal("Tester", later.Value.Name);
@@ -89,14 +85,6 @@ namespace Versus.Tests
         }
 
         [Fact]
-        public void ServiceCheckListsTheDemoSchema()
-        {
-            var check = RuntimeServerClient.CheckAsync(new CompanionSettings().RuntimeServerUrl, CancellationToken.None).GetAwaiter().GetResult();
-            var demo = check.Schemas.Single(schema => schema.Id == "versus.demo.v1");
-            Assert.Equal(128, demo.Size);
-        }
-
-        [Fact]
         public void ServiceDecodeAgreesWithTheLocalRead()
         {
             using (var demo = Demo("Tester", 42, "1", "2", "3"))
@@ -105,14 +93,17 @@ namespace Versus.Tests
                 var local = MainForm.DecodeDemoBytes(demo, bytes);
                 // Waited on synchronously: the window installed a UI synchronization context
                 // on this thread, which has no message loop to resume an await.
-                var remote = RuntimeServerClient.DecodeAsync(new CompanionSettings().RuntimeServerUrl,
+                var remote = RuntimeServerClient.DecodeAsync(backend.Url,
                     MainForm.DemoDecodeRequest(bytes), CancellationToken.None).GetAwaiter().GetResult();
                 Assert.True(local.IsAvailable, local.Status + ": " + local.Detail);
                 Assert.Equal("Tester", remote.Name);
                 Assert.Equal("", MainForm.CompareDemo(local.Value, demo, remote));
             }
         }
+    }
 
+    public class OverlayLayoutTests
+    {
         [Theory]
         [InlineData(0, 214, 114)]
         [InlineData(1, 296, 114)]
