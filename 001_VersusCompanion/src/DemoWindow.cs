@@ -42,8 +42,10 @@ namespace Versus.Companion
             Marshal.Copy(new byte[schema.Size], 0, buffer, schema.Size);
             Text = "Versus demo target";
             StartPosition = FormStartPosition.Manual;
-            Location = new System.Drawing.Point(Ui.S(40), Ui.S(40));
             ClientSize = new System.Drawing.Size(Ui.S(460), Ui.S(500));
+            // The target opens at the screen's right edge, beside the lab page rather than over it.
+            var screen = Screen.PrimaryScreen.WorkingArea;
+            Location = new System.Drawing.Point(screen.Right - Width - Ui.S(24), screen.Top + Ui.S(24));
 
             var card = new UiCard("Demo player");
             Caption(card, "Name", NameInput);

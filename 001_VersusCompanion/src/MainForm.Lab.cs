@@ -14,8 +14,8 @@ namespace Versus.Companion
     {
         private DemoWindow labDemo;
         private DemoAdapter labAdapter;
-        private readonly RichTextBox labOutput = new RichTextBox { ReadOnly = true, WordWrap = false };
-        private readonly RichTextBox labAdapters = new RichTextBox { ReadOnly = true, WordWrap = false };
+        private readonly RichTextBox labOutput = new RichTextBox { ReadOnly = true, WordWrap = false, DetectUrls = false };
+        private readonly RichTextBox labAdapters = new RichTextBox { ReadOnly = true, WordWrap = false, DetectUrls = false };
         private readonly UiMetric labServiceMetric = new UiMetric("Runtime service", UiIcon.Link);
         private readonly UiMetric labPlayerMetric = new UiMetric("Demo player", UiIcon.Lab);
         private readonly UiMetric labHeartbeatMetric = new UiMetric("Heartbeat", UiIcon.Timeline);
@@ -24,7 +24,7 @@ namespace Versus.Companion
         {
             page.Controls.Add(new UiHero(
                 Decorate(this.ActionButton("Check service", delegate (CancellationToken token) { return CheckRuntimeService(token); }, 170), UiIcon.Refresh, true),
-                Decorate(this.SimpleButton("Open demo window", delegate { OpenDemoWindow(); }, 196), UiIcon.Lab),
+                Decorate(this.SimpleButton("Open demo window", delegate { OpenDemoWindow(); }, 214), UiIcon.Lab),
                 Decorate(this.SimpleButton("Read demo", delegate { ReadDemo(); }, 140), UiIcon.Play),
                 Decorate(this.ActionButton("Decode on service", delegate (CancellationToken token) { return DecodeDemoRemote(token); }, 196), UiIcon.Check))
             {
@@ -34,10 +34,10 @@ namespace Versus.Companion
             });
             page.Controls.Add(new UiColumns(172, labServiceMetric, labPlayerMetric, labHeartbeatMetric));
             var results = new UiCard("Results");
-            results.Controls.Add(new UiOutput(labOutput, "Check the service or open the demo window.", 260));
+            results.Controls.Add(new UiOutput(labOutput, "Check the service or open the demo window.", 240));
             page.Controls.Add(results);
             var adapters = new UiCard("Adapters");
-            adapters.Controls.Add(new UiOutput(labAdapters, "", 300));
+            adapters.Controls.Add(new UiOutput(labAdapters, "", 250));
             adapters.Controls.Add(this.FieldLabel("The demo adapter reads only the buffer of the demo window. The game adapter has no verified player layout, so its player read answers Unsupported."));
             page.Controls.Add(adapters);
             FormClosed += delegate { if (labDemo != null) labDemo.Close(); };
@@ -237,7 +237,7 @@ namespace Versus.Companion
             {
                 Describe(report, game, "game");
                 var read = game.ReadPlayer();
-                report.Append("  ReadPlayer   " + read.Status + "  ·  " + read.Detail);
+                report.Append("  " + "ReadPlayer()".PadRight(26) + read.Status + "  ·  " + read.Detail);
             }
             return report.ToString();
         }
@@ -246,7 +246,7 @@ namespace Versus.Companion
         {
             report.AppendLine(adapter.Id + "  (" + kind + ")");
             foreach (var capability in adapter.Capabilities)
-                report.AppendLine("  " + (capability.Supported ? "can     " : "cannot  ") + capability.Id.PadRight(16) + capability.Reason);
+                report.AppendLine("  " + (capability.Supported ? "can     " : "cannot  ") + capability.Id.PadRight(18) + capability.Reason);
         }
     }
 }

@@ -74,7 +74,7 @@ namespace Versus.Tests
             string detached = MainForm.DescribeAdapters(null);
             Assert.Contains("versus.demo.v1  (demo)  ·  not attached", detached);
             Assert.Contains("cannot  player.read", detached);
-            Assert.Contains("ReadPlayer   Unsupported", detached);
+            Assert.Matches(@"ReadPlayer\(\) +Unsupported", detached);
             using (var demo = Demo("Tester", 42, "1", "2", "3"))
             using (var adapter = MainForm.AttachDemo(demo))
             {
