@@ -19,7 +19,7 @@ internal sealed partial class MainForm : UiWindow
     private Label logDetails;
     private readonly RichTextBox logView = new RichTextBox { ReadOnly = true, WordWrap = false, DetectUrls = false };
     private readonly RichTextBox logEvidence = new RichTextBox { ReadOnly = true, DetectUrls = false };
-    private readonly UiSwitch pauseLogView = new UiSwitch { Text = "Pause the view", Width = Ui.S(340) };
+    private readonly UiSwitch pauseLogView = new UiSwitch { Text = "Pause the view" };
     // Read only by MonitorLogsAsync, which is not started (PollLogs is the log pipeline).
     private readonly List<string> logLines = new List<string>();
     private readonly CancellationTokenSource logFolder = new CancellationTokenSource();
