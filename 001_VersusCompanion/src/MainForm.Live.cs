@@ -56,7 +56,7 @@ namespace Versus.Companion
                 Font = Ui.Body,
                 ForeColor = Ui.Muted,
                 BackColor = Ui.Surface,
-                Height = Ui.S(10 + 22 * lines)
+                Height = Ui.S(8 + 18 * lines)
             };
         }
 
@@ -108,10 +108,9 @@ namespace Versus.Companion
                 }
                 catch (Exception)
                 {
-                    current = "unavailable";
+                    current = "unknown";
                 }
-                running = "PID " + snapshot.Pid + " runs at " + current +
-                    (PriorityIdentity(snapshot) == appliedPriorityIdentity ? " (applied by the companion)." : ".");
+                running = "PID " + snapshot.Pid + " runs at " + current + " priority.";
             }
             robloxPerformanceDetails.Text = Privacy.Redact(
                 "Settings file  " + file + "\n" +
