@@ -160,7 +160,7 @@ namespace Versus.Companion
 
         private static void Field(UiStack card, string label, Control control)
         {
-            card.Controls.Add(new Label { Text = label, Font = Ui.Small, ForeColor = Ui.Muted, BackColor = card.BackColor, Height = Ui.S(26) });
+            card.Controls.Add(new Label { Text = label, Font = Ui.Small, ForeColor = Ui.Muted, BackColor = card.BackColor, Height = Ui.S(26), TextAlign = ContentAlignment.BottomLeft });
             card.Controls.Add(control);
         }
 
