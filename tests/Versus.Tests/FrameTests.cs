@@ -74,7 +74,7 @@ namespace Versus.Tests
                     started.TrySetResult(true);
                     await Task.Delay(Timeout.Infinite, token);
                 };
-                var run = (Task)Call(form, "Run", "Wait for the user", action);
+                var run = OnWindowContext(() => (Task)Call(form, "Run", "Wait for the user", action));
                 Pump(() => started.Task.IsCompleted);
                 var cancel = (UiButton)Get(form, "cancelButton");
                 Assert.True(cancel.Enabled);
@@ -86,6 +86,18 @@ namespace Versus.Tests
                 Assert.Equal("Cancelled or timed out.", ((Label)Get(form, "operationDetails")).Text);
                 Assert.Contains("Cancelled: Wait for the user", ((RichTextBox)Get(form, "events")).Text);
             }
+        }
+
+        /// <summary>
+        /// Starts form code whose awaits come back through the window's message queue, which the
+        /// tests pump; the runner's own context serves its single thread only between tests.
+        /// </summary>
+        internal static Task OnWindowContext(Func<Task> start)
+        {
+            SynchronizationContext runner = SynchronizationContext.Current;
+            SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+            try { return start(); }
+            finally { SynchronizationContext.SetSynchronizationContext(runner); }
         }
 
         private static void Pump(Func<bool> done)

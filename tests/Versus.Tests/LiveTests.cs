@@ -57,7 +57,7 @@ namespace Versus.Tests
             if (pid != 0)
                 typeof(MainForm).GetField("selectedPid", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(form, pid);
             // The form's controls post ScanAsync's continuation to this thread's message queue.
-            var scan = (Task)Call(form, "ScanAsync");
+            var scan = FrameTests.OnWindowContext(() => (Task)Call(form, "ScanAsync"));
             while (!scan.IsCompleted)
                 Application.DoEvents();
             scan.GetAwaiter().GetResult();

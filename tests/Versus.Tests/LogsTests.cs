@@ -149,7 +149,7 @@ public sealed class LogsTests : IDisposable
 
     private static void Poll(MainForm form)
     {
-        var poll = (Task)Call(form, "PollLogs");
+        var poll = FrameTests.OnWindowContext(() => (Task)Call(form, "PollLogs"));
         var limit = DateTime.UtcNow.AddSeconds(10);
         while (!poll.IsCompleted && DateTime.UtcNow < limit)
         {
