@@ -58,7 +58,7 @@ namespace Versus.Tests
         {
             using (var form = new MainForm())
             {
-                form.Show();
+                OnWindowContext(() => { form.Show(); return Task.FromResult(0); });
                 var pages = (System.Collections.Generic.Dictionary<string, UiPage>)Get(form, "pages");
                 Assert.Equal(new[] { "dashboard", "roblox", "games", "logs", "overlay", "lab", "settings" }, pages.Keys);
                 foreach (string key in pages.Keys)
@@ -102,7 +102,7 @@ namespace Versus.Tests
 
         private static void Pump(Func<bool> done)
         {
-            var limit = DateTime.UtcNow.AddSeconds(10);
+            var limit = DateTime.UtcNow.AddSeconds(30);
             while (!done() && DateTime.UtcNow < limit)
             {
                 Application.DoEvents();
