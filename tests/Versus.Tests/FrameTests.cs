@@ -58,7 +58,7 @@ namespace Versus.Tests
         {
             using (var form = new MainForm())
             {
-                OnWindowContext(() => { form.Show(); return Task.FromResult(0); });
+                form.Show();
                 var pages = (System.Collections.Generic.Dictionary<string, UiPage>)Get(form, "pages");
                 Assert.Equal(new[] { "dashboard", "roblox", "games", "logs", "overlay", "lab", "settings" }, pages.Keys);
                 foreach (string key in pages.Keys)
