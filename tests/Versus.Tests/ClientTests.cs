@@ -152,7 +152,7 @@ namespace Versus.Tests
                 {
                     ((CompanionSettings)Get(form, "settings")).PlayerPath = player;
                     var launch = (Task)form.GetType().GetMethod("LaunchSelected", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(form, new object[] { CancellationToken.None });
-                    var limit = DateTime.UtcNow.AddSeconds(90);
+                    var limit = DateTime.UtcNow.AddSeconds(40);
                     while (!launch.IsCompleted && DateTime.UtcNow < limit)
                     {
                         Application.DoEvents();

@@ -102,7 +102,7 @@ namespace Versus.Tests
 
         private static void Pump(Func<bool> done)
         {
-            var limit = DateTime.UtcNow.AddSeconds(30);
+            var limit = DateTime.UtcNow.AddSeconds(10);
             while (!done() && DateTime.UtcNow < limit)
             {
                 Application.DoEvents();
