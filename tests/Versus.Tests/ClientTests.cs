@@ -80,6 +80,12 @@ namespace Versus.Tests
                 File.WriteAllText(chosen, "not a signed player");
 
                 ScanResult scan = ProcessService.Scan(chosen, versions, Path.Combine(roblox, "logs"));
+                // The script returns once it has started the stand-in, which may take a moment to show.
+                for (int wait = 0; wait < 50 && !scan.Processes.Exists(process => process.Pid == pid); wait++)
+                {
+                    Thread.Sleep(100);
+                    scan = ProcessService.Scan(chosen, versions, Path.Combine(roblox, "logs"));
+                }
 
                 ProcessSnapshot client = Assert.Single(scan.Processes, process => process.Pid == pid);
                 Assert.Equal("RobloxPlayerBeta", client.Name);
