@@ -157,45 +157,48 @@ namespace Versus.Tests
         [Fact]
         public void The_page_shows_the_embedded_copy_then_filters_searches_expands_and_opens_a_catalogue()
         {
-            using (var form = new MainForm())
+            WindowThread.Run(() =>
             {
-                var grid = (GameCatalogueGrid)Get(form, "gameCatalogueCards");
-                Func<GameCatalogueCard[]> cards = () => grid.Controls.OfType<GameCatalogueCard>().ToArray();
-                Func<string[]> shown = () => cards().Select(card => card.Game.Id).ToArray();
-                Assert.Equal(new[] { "roblox" }, shown());
-                Assert.StartsWith("Embedded catalogue", ((Label)Get(form, "gameCatalogueSource")).Text);
+                using (var form = new MainForm())
+                {
+                    var grid = (GameCatalogueGrid)Get(form, "gameCatalogueCards");
+                    Func<GameCatalogueCard[]> cards = () => grid.Controls.OfType<GameCatalogueCard>().ToArray();
+                    Func<string[]> shown = () => cards().Select(card => card.Game.Id).ToArray();
+                    Assert.Equal(new[] { "roblox" }, shown());
+                    Assert.StartsWith("Embedded catalogue", ((Label)Get(form, "gameCatalogueSource")).Text);
 
-                Set(form, "gameCatalogue", GameCatalogueClient.Parse(FourGames));
-                Call(form, "RenderGameCatalogueFilters");
-                Call(form, "RenderGameCatalogue");
-                // Featured, then by status, then by name.
-                Assert.Equal(new[] { "roblox", "arena", "builder", "sniper" }, shown());
-                var category = (UiSelect)Get(form, "gameCatalogueCategory");
-                var edition = (UiSelect)Get(form, "gameCatalogueEdition");
-                var search = (UiInput)Get(form, "gameCatalogueSearch");
-                Assert.Equal(new object[] { "All categories", "Sandbox", "Shooter" }, category.Items);
-                category.SelectedItem = "Shooter";
-                Assert.Equal(new[] { "arena", "sniper" }, shown());
-                edition.SelectedIndex = 2;
-                Assert.Equal(new[] { "arena" }, shown());
-                category.SelectedIndex = 0;
-                Assert.Equal(new[] { "arena", "builder" }, shown());
-                edition.SelectedIndex = 0;
-                // The search also reads the capabilities, whatever their case.
-                search.Editor.Text = "RECOIL";
-                Assert.Equal(new[] { "sniper" }, shown());
-                search.Editor.Text = "";
+                    Set(form, "gameCatalogue", GameCatalogueClient.Parse(FourGames));
+                    Call(form, "RenderGameCatalogueFilters");
+                    Call(form, "RenderGameCatalogue");
+                    // Featured, then by status, then by name.
+                    Assert.Equal(new[] { "roblox", "arena", "builder", "sniper" }, shown());
+                    var category = (UiSelect)Get(form, "gameCatalogueCategory");
+                    var edition = (UiSelect)Get(form, "gameCatalogueEdition");
+                    var search = (UiInput)Get(form, "gameCatalogueSearch");
+                    Assert.Equal(new object[] { "All categories", "Sandbox", "Shooter" }, category.Items);
+                    category.SelectedItem = "Shooter";
+                    Assert.Equal(new[] { "arena", "sniper" }, shown());
+                    edition.SelectedIndex = 2;
+                    Assert.Equal(new[] { "arena" }, shown());
+                    category.SelectedIndex = 0;
+                    Assert.Equal(new[] { "arena", "builder" }, shown());
+                    edition.SelectedIndex = 0;
+                    // The search also reads the capabilities, whatever their case.
+                    search.Editor.Text = "RECOIL";
+                    Assert.Equal(new[] { "sniper" }, shown());
+                    search.Editor.Text = "";
 
-                cards()[1].SetExpanded(true);
-                cards()[0].SetExpanded(true);
-                Assert.Equal(new[] { true, false, false, false }, cards().Select(card => card.Expanded));
-                // Not shown: the navigation button tells the open page.
-                var roblox = ((Dictionary<string, UiButton>)Get(form, "navigation"))["roblox"];
-                Call(form, "OpenGameCatalogueEntry", cards()[1], EventArgs.Empty);
-                Assert.False(roblox.Selected);
-                Call(form, "OpenGameCatalogueEntry", cards()[0], EventArgs.Empty);
-                Assert.True(roblox.Selected);
-            }
+                    cards()[1].SetExpanded(true);
+                    cards()[0].SetExpanded(true);
+                    Assert.Equal(new[] { true, false, false, false }, cards().Select(card => card.Expanded));
+                    // Not shown: the navigation button tells the open page.
+                    var roblox = ((Dictionary<string, UiButton>)Get(form, "navigation"))["roblox"];
+                    Call(form, "OpenGameCatalogueEntry", cards()[1], EventArgs.Empty);
+                    Assert.False(roblox.Selected);
+                    Call(form, "OpenGameCatalogueEntry", cards()[0], EventArgs.Empty);
+                    Assert.True(roblox.Selected);
+                }
+            });
         }
 
         const BindingFlags Private = BindingFlags.Instance | BindingFlags.NonPublic;

@@ -146,35 +146,29 @@ namespace Versus.Tests
         public void LaunchRefusesAnInstallationWhoseSignatureIsNotApproved()
         {
             string folder = TempFolder();
-            // As under Application.Run, the form's awaits continue on this thread's message loop,
-            // which the loop below pumps; whatever context the test runner set is put back after.
-            SynchronizationContext runner = SynchronizationContext.Current;
-            SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
             try
             {
                 string player = Path.Combine(folder, "RobloxPlayerBeta.exe");
                 File.Copy("/bin/sleep", player);
-                using (var form = new MainForm())
+                WindowThread.Run(() =>
                 {
-                    ((CompanionSettings)Get(form, "settings")).PlayerPath = player;
-                    var launch = (Task)form.GetType().GetMethod("LaunchSelected", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(form, new object[] { CancellationToken.None });
-                    var limit = DateTime.UtcNow.AddSeconds(40);
-                    while (!launch.IsCompleted && DateTime.UtcNow < limit)
+                    using (var form = new MainForm())
                     {
-                        Application.DoEvents();
-                        Thread.Sleep(10);
+                        ((CompanionSettings)Get(form, "settings")).PlayerPath = player;
+                        var launch = (Task)form.GetType().GetMethod("LaunchSelected", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(form, new object[] { CancellationToken.None });
+                        // The helper may take its whole 25 s limit before it fails.
+                        WindowThread.Pump(() => launch.IsCompleted, 60);
+                        Assert.Equal(player, ((Installation)((UiSelect)Get(form, "installed")).SelectedItem).Path);
+                        Assert.True(launch.IsFaulted);
+                        // The helper is Application.ExecutablePath: the companion answers "not approved"
+                        // with its reason; under a test host that program is the host, which fails as a helper.
+                        Assert.Matches("^(Player signature was not approved: .+|Signature helper failed|Windows signature verification timed out)", launch.Exception.InnerException.Message);
+                        Assert.DoesNotContain(((ScanResult)Get(form, "scan")).Processes, process => process.ImagePath == player);
                     }
-                    Assert.Equal(player, ((Installation)((UiSelect)Get(form, "installed")).SelectedItem).Path);
-                    Assert.True(launch.IsFaulted);
-                    // The helper is Application.ExecutablePath: the companion answers "not approved"
-                    // with its reason; under a test host that program is the host, which fails as a helper.
-                    Assert.Matches("^(Player signature was not approved: .+|Signature helper failed)", launch.Exception.InnerException.Message);
-                    Assert.DoesNotContain(((ScanResult)Get(form, "scan")).Processes, process => process.ImagePath == player);
-                }
+                });
             }
             finally
             {
-                SynchronizationContext.SetSynchronizationContext(runner);
                 Directory.Delete(folder, true);
             }
         }

@@ -1,6 +1,8 @@
 using System;
+using System.Collections.Concurrent;
 using System.IO;
 using System.Reflection;
+using System.Runtime.ExceptionServices;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
@@ -56,59 +58,45 @@ namespace Versus.Tests
         [Fact]
         public void TheWindowShowsEachPageAndCancelsARunningAction()
         {
-            using (var form = new MainForm())
+            WindowThread.Run(() =>
             {
-                form.Show();
-                var pages = (System.Collections.Generic.Dictionary<string, UiPage>)Get(form, "pages");
-                Assert.Equal(new[] { "dashboard", "roblox", "games", "logs", "overlay", "lab", "settings" }, pages.Keys);
-                foreach (string key in pages.Keys)
+                var form = new MainForm();
+                try
                 {
-                    Call(form, "ShowPage", key);
-                    Assert.True(pages[key].Visible);
-                    Assert.Single(pages.Values, page => page.Visible);
+                    form.Show();
+                    var pages = (System.Collections.Generic.Dictionary<string, UiPage>)Get(form, "pages");
+                    Assert.Equal(new[] { "dashboard", "roblox", "games", "logs", "overlay", "lab", "settings" }, pages.Keys);
+                    foreach (string key in pages.Keys)
+                    {
+                        Call(form, "ShowPage", key);
+                        Assert.True(pages[key].Visible);
+                        Assert.Single(pages.Values, page => page.Visible);
+                    }
+
+                    var started = new TaskCompletionSource<bool>();
+                    Func<CancellationToken, Task> action = async token =>
+                    {
+                        started.TrySetResult(true);
+                        await Task.Delay(Timeout.Infinite, token);
+                    };
+                    var run = (Task)Call(form, "Run", "Wait for the user", action);
+                    WindowThread.Pump(() => started.Task.IsCompleted);
+                    var cancel = (UiButton)Get(form, "cancelButton");
+                    Assert.True(cancel.Enabled);
+                    Assert.True((bool)Get(form, "busy"));
+                    cancel.PerformClick();
+                    WindowThread.Pump(() => run.IsCompleted);
+                    Assert.False((bool)Get(form, "busy"));
+                    Assert.False(cancel.Enabled);
+                    Assert.Equal("Cancelled or timed out.", ((Label)Get(form, "operationDetails")).Text);
+                    Assert.Contains("Cancelled: Wait for the user", ((RichTextBox)Get(form, "events")).Text);
                 }
-
-                var started = new TaskCompletionSource<bool>();
-                Func<CancellationToken, Task> action = async token =>
+                finally
                 {
-                    started.TrySetResult(true);
-                    await Task.Delay(Timeout.Infinite, token);
-                };
-                var run = OnWindowContext(() => (Task)Call(form, "Run", "Wait for the user", action));
-                Pump(() => started.Task.IsCompleted);
-                var cancel = (UiButton)Get(form, "cancelButton");
-                Assert.True(cancel.Enabled);
-                Assert.True((bool)Get(form, "busy"));
-                cancel.PerformClick();
-                Pump(() => run.IsCompleted);
-                Assert.False((bool)Get(form, "busy"));
-                Assert.False(cancel.Enabled);
-                Assert.Equal("Cancelled or timed out.", ((Label)Get(form, "operationDetails")).Text);
-                Assert.Contains("Cancelled: Wait for the user", ((RichTextBox)Get(form, "events")).Text);
-            }
-        }
-
-        /// <summary>
-        /// Starts form code whose awaits come back through the window's message queue, which the
-        /// tests pump; the runner's own context serves its single thread only between tests.
-        /// </summary>
-        internal static Task OnWindowContext(Func<Task> start)
-        {
-            SynchronizationContext runner = SynchronizationContext.Current;
-            SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
-            try { return start(); }
-            finally { SynchronizationContext.SetSynchronizationContext(runner); }
-        }
-
-        private static void Pump(Func<bool> done)
-        {
-            var limit = DateTime.UtcNow.AddSeconds(10);
-            while (!done() && DateTime.UtcNow < limit)
-            {
-                Application.DoEvents();
-                Thread.Sleep(10);
-            }
-            Assert.True(done());
+                    // Closing, not only disposing, stops the shown window's timers.
+                    form.Close();
+                }
+            });
         }
 
         private static object Get(object target, string name)
@@ -119,6 +107,60 @@ namespace Versus.Tests
         private static object Call(object target, string name, params object[] args)
         {
             return target.GetType().GetMethod(name, BindingFlags.Instance | BindingFlags.NonPublic).Invoke(target, args);
+        }
+    }
+
+    /// <summary>
+    /// The one thread that creates and pumps every window of the test run. Mono's WinForms posts
+    /// awaits through a control that belongs to the thread that first used WinForms, and the test
+    /// runner moves tests between threads, so all window code runs here, in the window context.
+    /// </summary>
+    internal static class WindowThread
+    {
+        private static readonly BlockingCollection<Action> work = Start();
+
+        private static BlockingCollection<Action> Start()
+        {
+            var queue = new BlockingCollection<Action>();
+            var thread = new Thread(() =>
+            {
+                SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+                foreach (Action item in queue.GetConsumingEnumerable())
+                    item();
+            }) { IsBackground = true, Name = "Test windows" };
+            thread.SetApartmentState(ApartmentState.STA);
+            thread.Start();
+            return queue;
+        }
+
+        /// <summary>Runs a test's window code on the window thread and rethrows its failure.</summary>
+        public static void Run(Action body)
+        {
+            ExceptionDispatchInfo failure = null;
+            using (var done = new ManualResetEventSlim())
+            {
+                work.Add(() =>
+                {
+                    try { body(); }
+                    catch (Exception error) { failure = ExceptionDispatchInfo.Capture(error); }
+                    finally { done.Set(); }
+                });
+                done.Wait();
+            }
+            if (failure != null)
+                failure.Throw();
+        }
+
+        /// <summary>Pumps the window thread's messages until done, for at most the limit.</summary>
+        public static void Pump(Func<bool> done, int seconds = 10)
+        {
+            var limit = DateTime.UtcNow.AddSeconds(seconds);
+            while (!done() && DateTime.UtcNow < limit)
+            {
+                Application.DoEvents();
+                Thread.Sleep(10);
+            }
+            Assert.True(done(), "Not done within " + seconds + " s.");
         }
     }
 }

@@ -29,22 +29,25 @@ namespace Versus.Tests
         [Fact]
         public void LabReadsTheDemoWindowAfterItsValuesChange()
         {
-            using (var demo = Demo("Tester", 42, "1", "2", "3"))
-            using (var adapter = MainForm.AttachDemo(demo))
+            WindowThread.Run(() =>
             {
-                var first = adapter.ReadPlayer();
-                Assert.True(first.IsAvailable, first.Status + ": " + first.Detail);
-                Assert.Equal("Tester", first.Value.Name);
-                Assert.Equal(42f, first.Value.Speed);
-                Assert.Equal("(1.00, 2.00, 3.00)", first.Value.Position.ToString());
-                Assert.Equal(0, first.Value.Sequence & 1);
+                using (var demo = Demo("Tester", 42, "1", "2", "3"))
+                using (var adapter = MainForm.AttachDemo(demo))
+                {
+                    var first = adapter.ReadPlayer();
+                    Assert.True(first.IsAvailable, first.Status + ": " + first.Detail);
+                    Assert.Equal("Tester", first.Value.Name);
+                    Assert.Equal(42f, first.Value.Speed);
+                    Assert.Equal("(1.00, 2.00, 3.00)", first.Value.Position.ToString());
+                    Assert.Equal(0, first.Value.Sequence & 1);
 
-                // The heartbeat advances on the window's timer.
-                Thread.Sleep(800);
-                var later = adapter.ReadPlayer();
-                Assert.True(later.Value.Heartbeat > first.Value.Heartbeat);
-                Assert.Equal("Tester", later.Value.Name);
-            }
+                    // The heartbeat advances on the window's timer.
+                    Thread.Sleep(800);
+                    var later = adapter.ReadPlayer();
+                    Assert.True(later.Value.Heartbeat > first.Value.Heartbeat);
+                    Assert.Equal("Tester", later.Value.Name);
+                }
+            });
         }
 
         [Theory]
@@ -55,17 +58,20 @@ namespace Versus.Tests
         [InlineData("aéééééééééééééééééééééééééééééé", 50, "aééééééééééééééééééééééééééééé")]
         public void DemoValuesAtTheirLimitsStillRead(string name, int speed, string expected)
         {
-            using (var demo = Demo(name, speed, "-0.5", "1e3", "3"))
-            using (var adapter = MainForm.AttachDemo(demo))
+            WindowThread.Run(() =>
             {
-                demo.PositionZ.Editor.Text = "x";
-                var read = adapter.ReadPlayer();
-                Assert.True(read.IsAvailable, read.Status + ": " + read.Detail);
-                Assert.Equal(expected, read.Value.Name);
-                Assert.Equal(speed, read.Value.Speed);
-                // A position that does not parse keeps its last value.
-                Assert.Equal("(-0.50, 1000.00, 3.00)", read.Value.Position.ToString());
-            }
+                using (var demo = Demo(name, speed, "-0.5", "1e3", "3"))
+                using (var adapter = MainForm.AttachDemo(demo))
+                {
+                    demo.PositionZ.Editor.Text = "x";
+                    var read = adapter.ReadPlayer();
+                    Assert.True(read.IsAvailable, read.Status + ": " + read.Detail);
+                    Assert.Equal(expected, read.Value.Name);
+                    Assert.Equal(speed, read.Value.Speed);
+                    // A position that does not parse keeps its last value.
+                    Assert.Equal("(-0.50, 1000.00, 3.00)", read.Value.Position.ToString());
+                }
+            });
         }
 
         [Fact]
@@ -75,30 +81,36 @@ namespace Versus.Tests
             Assert.Contains("versus.demo.v1  (demo)  ·  not attached", detached);
             Assert.Contains("cannot  player.read", detached);
             Assert.Matches(@"ReadPlayer\(\) +Unsupported", detached);
-            using (var demo = Demo("Tester", 42, "1", "2", "3"))
-            using (var adapter = MainForm.AttachDemo(demo))
+            WindowThread.Run(() =>
             {
-                string attached = MainForm.DescribeAdapters(adapter);
-                Assert.Contains("can     player.read", attached.Split('\n')[1]);
-                Assert.Contains("cannot  player.write", attached.Split('\n')[2]);
-            }
+                using (var demo = Demo("Tester", 42, "1", "2", "3"))
+                using (var adapter = MainForm.AttachDemo(demo))
+                {
+                    string attached = MainForm.DescribeAdapters(adapter);
+                    Assert.Contains("can     player.read", attached.Split('\n')[1]);
+                    Assert.Contains("cannot  player.write", attached.Split('\n')[2]);
+                }
+            });
         }
 
         [Fact]
         public void ServiceDecodeAgreesWithTheLocalRead()
         {
-            using (var demo = Demo("Tester", 42, "1", "2", "3"))
+            WindowThread.Run(() =>
             {
-                byte[] bytes = demo.Snapshot();
-                var local = MainForm.DecodeDemoBytes(demo, bytes);
-                // Waited on synchronously: the window installed a UI synchronization context
-                // on this thread, which has no message loop to resume an await.
-                var remote = RuntimeServerClient.DecodeAsync(backend.Url,
-                    MainForm.DemoDecodeRequest(bytes), CancellationToken.None).GetAwaiter().GetResult();
-                Assert.True(local.IsAvailable, local.Status + ": " + local.Detail);
-                Assert.Equal("Tester", remote.Name);
-                Assert.Equal("", MainForm.CompareDemo(local.Value, demo, remote));
-            }
+                using (var demo = Demo("Tester", 42, "1", "2", "3"))
+                {
+                    byte[] bytes = demo.Snapshot();
+                    var local = MainForm.DecodeDemoBytes(demo, bytes);
+                    var decode = RuntimeServerClient.DecodeAsync(backend.Url,
+                        MainForm.DemoDecodeRequest(bytes), CancellationToken.None);
+                    WindowThread.Pump(() => decode.IsCompleted);
+                    var remote = decode.GetAwaiter().GetResult();
+                    Assert.True(local.IsAvailable, local.Status + ": " + local.Detail);
+                    Assert.Equal("Tester", remote.Name);
+                    Assert.Equal("", MainForm.CompareDemo(local.Value, demo, remote));
+                }
+            });
         }
     }
 

@@ -56,10 +56,9 @@ namespace Versus.Tests
         {
             if (pid != 0)
                 typeof(MainForm).GetField("selectedPid", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(form, pid);
-            // The form's controls post ScanAsync's continuation to this thread's message queue.
-            var scan = FrameTests.OnWindowContext(() => (Task)Call(form, "ScanAsync"));
-            while (!scan.IsCompleted)
-                Application.DoEvents();
+            // ScanAsync continues through the window thread's message queue.
+            var scan = (Task)Call(form, "ScanAsync");
+            WindowThread.Pump(() => scan.IsCompleted);
             scan.GetAwaiter().GetResult();
             Call(form, "RefreshLiveTest");
             return Get<RichTextBox>(form, "liveTestBox").Text;
@@ -72,13 +71,16 @@ namespace Versus.Tests
         [Fact]
         public void NoClientReportsOffline()
         {
-            using (var form = new MainForm())
+            WindowThread.Run(() =>
             {
-                string report = LiveForm.Tick(form);
-                Assert.Contains("ClientDetected = False,", report);
-                Assert.DoesNotContain("Pid = ", report);
-                Assert.StartsWith("Offline.", LiveForm.Get<UiMetric>(form, "liveClientMetric").AccessibleDescription);
-            }
+                using (var form = new MainForm())
+                {
+                    string report = LiveForm.Tick(form);
+                    Assert.Contains("ClientDetected = False,", report);
+                    Assert.DoesNotContain("Pid = ", report);
+                    Assert.StartsWith("Offline.", LiveForm.Get<UiMetric>(form, "liveClientMetric").AccessibleDescription);
+                }
+            });
         }
     }
 
@@ -91,34 +93,40 @@ namespace Versus.Tests
         [Fact]
         public void RunningClientReportsItsMetricsAfterASecondSample()
         {
-            using (var form = new MainForm())
+            WindowThread.Run(() =>
             {
-                string first = LiveForm.Tick(form, client.Process.Id);
-                Assert.Contains("ClientDetected = True,", first);
-                Assert.Contains("Pid = " + client.Process.Id + ",", first);
-                Assert.Contains("CpuPercent = Sampling,", first);
-                Assert.Contains("Threads = 1,", first);
-                Assert.Contains("ReadOnlyMemoryVerified = False,", first);
-                Thread.Sleep(400);
-                string second = LiveForm.Tick(form, client.Process.Id);
-                Assert.Contains("CpuPercent = 0.0,", second);
-                Assert.StartsWith("Running.", LiveForm.Get<UiMetric>(form, "liveClientMetric").AccessibleDescription);
-            }
+                using (var form = new MainForm())
+                {
+                    string first = LiveForm.Tick(form, client.Process.Id);
+                    Assert.Contains("ClientDetected = True,", first);
+                    Assert.Contains("Pid = " + client.Process.Id + ",", first);
+                    Assert.Contains("CpuPercent = Sampling,", first);
+                    Assert.Contains("Threads = 1,", first);
+                    Assert.Contains("ReadOnlyMemoryVerified = False,", first);
+                    Thread.Sleep(400);
+                    string second = LiveForm.Tick(form, client.Process.Id);
+                    Assert.Contains("CpuPercent = 0.0,", second);
+                    Assert.StartsWith("Running.", LiveForm.Get<UiMetric>(form, "liveClientMetric").AccessibleDescription);
+                }
+            });
         }
 
         [Fact]
         public void AutomaticPriorityIsAppliedToTheDetectedClient()
         {
-            using (var form = new MainForm())
+            WindowThread.Run(() =>
             {
-                var settings = LiveForm.Get<CompanionSettings>(form, "settings");
-                settings.RobloxProcessPriority = 1;
-                settings.RobloxAutoApplyPriority = true;
-                LiveForm.Tick(form, client.Process.Id);
-                client.Process.Refresh();
-                Assert.Equal(ProcessPriorityClass.AboveNormal, client.Process.PriorityClass);
-                Assert.Contains("runs at AboveNormal priority.", LiveForm.Get<Label>(form, "robloxPerformanceDetails").Text);
-            }
+                using (var form = new MainForm())
+                {
+                    var settings = LiveForm.Get<CompanionSettings>(form, "settings");
+                    settings.RobloxProcessPriority = 1;
+                    settings.RobloxAutoApplyPriority = true;
+                    LiveForm.Tick(form, client.Process.Id);
+                    client.Process.Refresh();
+                    Assert.Equal(ProcessPriorityClass.AboveNormal, client.Process.PriorityClass);
+                    Assert.Contains("runs at AboveNormal priority.", LiveForm.Get<Label>(form, "robloxPerformanceDetails").Text);
+                }
+            });
         }
 
         /// <summary>
@@ -128,15 +136,18 @@ namespace Versus.Tests
         [Fact]
         public void VerificationIsRefusedOffWindows()
         {
-            using (var form = new MainForm())
+            WindowThread.Run(() =>
             {
-                LiveForm.Tick(form, client.Process.Id);
-                var snapshot = (ProcessSnapshot)LiveForm.Call(form, "CurrentProcess");
-                var opened = WindowsMemoryReader.OpenVerified(snapshot.Pid, snapshot.StartedUtc.Value.Ticks,
-                    snapshot.ImagePath, WindowsMemoryReader.Sha256(snapshot.ImagePath));
-                Assert.False(opened.IsAvailable);
-                Assert.Equal(ReadStatus.Unsupported, opened.Status);
-            }
+                using (var form = new MainForm())
+                {
+                    LiveForm.Tick(form, client.Process.Id);
+                    var snapshot = (ProcessSnapshot)LiveForm.Call(form, "CurrentProcess");
+                    var opened = WindowsMemoryReader.OpenVerified(snapshot.Pid, snapshot.StartedUtc.Value.Ticks,
+                        snapshot.ImagePath, WindowsMemoryReader.Sha256(snapshot.ImagePath));
+                    Assert.False(opened.IsAvailable);
+                    Assert.Equal(ReadStatus.Unsupported, opened.Status);
+                }
+            });
         }
 
         [Theory]

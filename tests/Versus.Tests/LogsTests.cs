@@ -115,47 +115,45 @@ public sealed class LogsTests : IDisposable
     public void PauseHoldsNewRowsUntilResumedAndAnImportedFileReplacesTheLiveLog()
     {
         string live = Write("0.655.0_20260501T180400Z_Player_1A2B3_last.log", Start, Join, Transport, Attempt);
-        using (var form = new MainForm())
+        WindowThread.Run(() =>
         {
-            ((CompanionSettings)Get(form, "settings")).LogFolder = folder;
-            var view = (RichTextBox)Get(form, "logView");
-            var pause = (UiSwitch)Get(form, "pauseLogView");
-            var details = (Label)Get(form, "logDetails");
-            Poll(form);
-            Assert.Contains("[history / Transport]", view.Text);
-            Assert.Contains("Last marker: Connection attempt", details.Text);
-            Assert.Contains("Requested place: 1818", ((RichTextBox)Get(form, "logEvidence")).Text);
+            using (var form = new MainForm())
+            {
+                ((CompanionSettings)Get(form, "settings")).LogFolder = folder;
+                var view = (RichTextBox)Get(form, "logView");
+                var pause = (UiSwitch)Get(form, "pauseLogView");
+                var details = (Label)Get(form, "logDetails");
+                Poll(form);
+                Assert.Contains("[history / Transport]", view.Text);
+                Assert.Contains("Last marker: Connection attempt", details.Text);
+                Assert.Contains("Requested place: 1818", ((RichTextBox)Get(form, "logEvidence")).Text);
 
-            pause.Checked = true;
-            Write(Path.GetFileName(live), Failure);
-            Poll(form);
-            Assert.DoesNotContain("Join failure", view.Text);
-            Assert.Equal("Paused  ·  1 new row waiting", pause.Text);
-            Assert.Equal("Join failed", ((SessionEvidence)Get(form, "evidence")).State);
-            pause.Checked = false;
-            Assert.Contains("[Join failure]", view.Text);
-            Assert.Equal("Pause the view", pause.Text);
+                pause.Checked = true;
+                Write(Path.GetFileName(live), Failure);
+                Poll(form);
+                Assert.DoesNotContain("Join failure", view.Text);
+                Assert.Equal("Paused  ·  1 new row waiting", pause.Text);
+                Assert.Equal("Join failed", ((SessionEvidence)Get(form, "evidence")).State);
+                pause.Checked = false;
+                Assert.Contains("[Join failure]", view.Text);
+                Assert.Equal("Pause the view", pause.Text);
 
-            Call(form, "ImportLog", Write("imported.log", Menu, Limited));
-            Assert.Contains("Imported log", details.Text);
-            Assert.DoesNotContain("Transport", view.Text);
-            Assert.Equal("App menu", ((SessionEvidence)Get(form, "evidence")).State);
-            Assert.Contains("Compatibility warning: Roblox rate-limited this client", ((RichTextBox)Get(form, "events")).Text);
-            Write(Path.GetFileName(live), Http);
-            Poll(form);
-            Assert.DoesNotContain("HTTP error", view.Text);
-        }
+                Call(form, "ImportLog", Write("imported.log", Menu, Limited));
+                Assert.Contains("Imported log", details.Text);
+                Assert.DoesNotContain("Transport", view.Text);
+                Assert.Equal("App menu", ((SessionEvidence)Get(form, "evidence")).State);
+                Assert.Contains("Compatibility warning: Roblox rate-limited this client", ((RichTextBox)Get(form, "events")).Text);
+                Write(Path.GetFileName(live), Http);
+                Poll(form);
+                Assert.DoesNotContain("HTTP error", view.Text);
+            }
+        });
     }
 
     private static void Poll(MainForm form)
     {
-        var poll = FrameTests.OnWindowContext(() => (Task)Call(form, "PollLogs"));
-        var limit = DateTime.UtcNow.AddSeconds(10);
-        while (!poll.IsCompleted && DateTime.UtcNow < limit)
-        {
-            Application.DoEvents();
-            Thread.Sleep(10);
-        }
+        var poll = (Task)Call(form, "PollLogs");
+        WindowThread.Pump(() => poll.IsCompleted);
         poll.GetAwaiter().GetResult();
     }
 

@@ -59,35 +59,41 @@ namespace Versus.Tests
         [Fact]
         public void AStackPlacesChildrenInsideItsPaddingAndMeasuresBlocksAtTheInnerWidth()
         {
-            Panel fixedChild = new Panel { Height = 30 };
-            // Two 120 px buttons with a 10 px gap need 250 px, so they share a line only when the
-            // row gets more than the 245 px left inside the padding.
-            UiRow row = new UiRow(new UiButton { Width = 120 }, new UiButton { Width = 120 });
-            UiStack stack = new UiStack { Padding = new Padding(5, 7, 5, 3), Gap = 4 };
-            stack.Controls.Add(fixedChild);
-            stack.Controls.Add(row);
-            int rowHeight = row.MeasureHeight(245);
-            Assert.True(rowHeight > row.MeasureHeight(250));
+            WindowThread.Run(() =>
+            {
+                Panel fixedChild = new Panel { Height = 30 };
+                // Two 120 px buttons with a 10 px gap need 250 px, so they share a line only when the
+                // row gets more than the 245 px left inside the padding.
+                UiRow row = new UiRow(new UiButton { Width = 120 }, new UiButton { Width = 120 });
+                UiStack stack = new UiStack { Padding = new Padding(5, 7, 5, 3), Gap = 4 };
+                stack.Controls.Add(fixedChild);
+                stack.Controls.Add(row);
+                int rowHeight = row.MeasureHeight(245);
+                Assert.True(rowHeight > row.MeasureHeight(250));
 
-            Assert.Equal(7 + 30 + 4 + rowHeight + 3, stack.MeasureHeight(255));
-            stack.SetBounds(0, 0, 255, stack.MeasureHeight(255));
-            stack.PerformLayout();
-            Assert.Equal(new Rectangle(5, 7, 245, 30), fixedChild.Bounds);
-            Assert.Equal(new Rectangle(5, 41, 245, rowHeight), row.Bounds);
+                Assert.Equal(7 + 30 + 4 + rowHeight + 3, stack.MeasureHeight(255));
+                stack.SetBounds(0, 0, 255, stack.MeasureHeight(255));
+                stack.PerformLayout();
+                Assert.Equal(new Rectangle(5, 7, 245, 30), fixedChild.Bounds);
+                Assert.Equal(new Rectangle(5, 41, 245, rowHeight), row.Bounds);
+            });
         }
 
         [Fact]
         public void SettingItemsKeepsTheChosenItemAndOtherwiseChoosesTheFirst()
         {
-            UiSelect select = new UiSelect();
-            select.SetItems(new[] { "PID 1", "PID 2" });
-            select.SelectedIndex = 1;
-            select.SetItems(new[] { "PID 3", "PID 2" });
-            Assert.Equal("PID 2", select.SelectedItem);
-            select.SetItems(new[] { "PID 4", "PID 5" });
-            Assert.Equal("PID 4", select.SelectedItem);
-            select.SetItems(new string[0]);
-            Assert.Equal(-1, select.SelectedIndex);
+            WindowThread.Run(() =>
+            {
+                UiSelect select = new UiSelect();
+                select.SetItems(new[] { "PID 1", "PID 2" });
+                select.SelectedIndex = 1;
+                select.SetItems(new[] { "PID 3", "PID 2" });
+                Assert.Equal("PID 2", select.SelectedItem);
+                select.SetItems(new[] { "PID 4", "PID 5" });
+                Assert.Equal("PID 4", select.SelectedItem);
+                select.SetItems(new string[0]);
+                Assert.Equal(-1, select.SelectedIndex);
+            });
         }
     }
 }
