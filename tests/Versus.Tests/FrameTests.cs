@@ -133,20 +133,25 @@ namespace Versus.Tests
             return queue;
         }
 
-        /// <summary>Runs a test's window code on the window thread and rethrows its failure.</summary>
+        private static bool held;
+
+        /// <summary>
+        /// Runs a test's window code on the window thread and rethrows its failure; code that holds
+        /// the thread (a modal dialog, say) fails its test and the window tests after it.
+        /// </summary>
         public static void Run(Action body)
         {
+            Assert.False(held, "The window thread is still held by an earlier test.");
             ExceptionDispatchInfo failure = null;
-            using (var done = new ManualResetEventSlim())
+            var done = new ManualResetEventSlim();
+            work.Add(() =>
             {
-                work.Add(() =>
-                {
-                    try { body(); }
-                    catch (Exception error) { failure = ExceptionDispatchInfo.Capture(error); }
-                    finally { done.Set(); }
-                });
-                done.Wait();
-            }
+                try { body(); }
+                catch (Exception error) { failure = ExceptionDispatchInfo.Capture(error); }
+                finally { done.Set(); }
+            });
+            held = !done.Wait(TimeSpan.FromMinutes(2));
+            Assert.False(held, "The window code did not end within 2 minutes.");
             if (failure != null)
                 failure.Throw();
         }
