@@ -48,9 +48,9 @@ namespace Versus.Companion
             Location = new System.Drawing.Point(screen.Right - Width - Ui.S(24), screen.Top + Ui.S(24));
 
             var card = new UiCard("Demo player");
-            Caption(card, "Name", NameInput);
-            Caption(card, "Speed (0–100)", SpeedSlider);
-            Caption(card, "Position (x, y, z)", new UiColumns(90, PositionX, PositionY, PositionZ));
+            MainForm.Field(card, "Name", NameInput);
+            MainForm.Field(card, "Speed (0–100)", SpeedSlider);
+            MainForm.Field(card, "Position (x, y, z)", new UiColumns(90, PositionX, PositionY, PositionZ));
             card.Controls.Add(status);
             var page = new UiPage();
             page.Content.Controls.Add(card);
@@ -80,12 +80,6 @@ namespace Versus.Companion
             lock (SyncRoot)
                 Marshal.Copy(buffer, bytes, 0, bytes.Length);
             return bytes;
-        }
-
-        private static void Caption(UiStack card, string text, Control control)
-        {
-            card.Controls.Add(new Label { Text = text, AutoSize = false, Height = Ui.S(26), Font = Ui.Small, ForeColor = Ui.Muted, BackColor = Ui.Surface });
-            card.Controls.Add(control);
         }
 
         private void Write()

@@ -158,7 +158,7 @@ namespace Versus.Companion
             return button;
         }
 
-        private static void Field(UiStack card, string label, Control control)
+        internal static void Field(UiStack card, string label, Control control)
         {
             card.Controls.Add(new Label { Text = label, Font = Ui.Small, ForeColor = Ui.Muted, BackColor = card.BackColor, Height = Ui.S(26), TextAlign = ContentAlignment.BottomLeft });
             card.Controls.Add(control);

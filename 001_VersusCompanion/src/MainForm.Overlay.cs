@@ -20,29 +20,8 @@ namespace Versus.Companion
             overlayPreview = new UiOverlayPreview();
             card.Controls.Add(overlayPreview);
 
-            var accent = new UiSelect { AccessibleName = "Overlay accent" };
-            accent.Items.AddRange(OverlayAccentNames);
-            accent.SelectedIndex = settings.OverlayAccent;
-            accent.SelectedIndexChanged += delegate
-            {
-                if (accent.SelectedIndex < 0)
-                    return;
-                settings.OverlayAccent = accent.SelectedIndex;
-                OverlaySettingsChanged();
-            };
-            Field(card, "Accent", accent);
-
-            var anchor = new UiSelect { AccessibleName = "Overlay corner" };
-            anchor.Items.AddRange(OverlayAnchorNames);
-            anchor.SelectedIndex = settings.OverlayAnchor;
-            anchor.SelectedIndexChanged += delegate
-            {
-                if (anchor.SelectedIndex < 0)
-                    return;
-                settings.OverlayAnchor = anchor.SelectedIndex;
-                OverlaySettingsChanged();
-            };
-            Field(card, "Corner", anchor);
+            OverlayChoice(card, "Accent", "Overlay accent", OverlayAccentNames, settings.OverlayAccent, index => settings.OverlayAccent = index);
+            OverlayChoice(card, "Corner", "Overlay corner", OverlayAnchorNames, settings.OverlayAnchor, index => settings.OverlayAnchor = index);
 
             var opacity = new UiSlider { Minimum = 30, Maximum = 100, Value = settings.OverlayOpacity, AccessibleName = "Overlay opacity" };
             opacity.ValueChanged += delegate
@@ -70,6 +49,21 @@ namespace Versus.Companion
             overlayInterval.Tick += delegate { UpdateOverlay(); };
             FormClosed += delegate { overlayInterval.Stop(); if (overlayWindow != null) overlayWindow.Close(); };
             UpdateOverlay();
+        }
+
+        private void OverlayChoice(UiStack card, string label, string name, object[] items, int selected, Action<int> store)
+        {
+            var select = new UiSelect { AccessibleName = name };
+            select.Items.AddRange(items);
+            select.SelectedIndex = selected;
+            select.SelectedIndexChanged += delegate
+            {
+                if (select.SelectedIndex < 0)
+                    return;
+                store(select.SelectedIndex);
+                OverlaySettingsChanged();
+            };
+            Field(card, label, select);
         }
 
         private void OverlaySettingsChanged()
