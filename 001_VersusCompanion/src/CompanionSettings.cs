@@ -65,7 +65,7 @@ namespace Versus.Companion
             }
             catch (Exception ex)
             {
-                warning = "Settings could not be read, so the defaults are in use: " + ex.Message;
+                warning = "Settings could not be read, so the defaults are in use: " + ex.GetBaseException().Message;
                 return new CompanionSettings();
             }
         }

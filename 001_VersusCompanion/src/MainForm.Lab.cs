@@ -1,7 +1,6 @@
 using System;
 using System.Globalization;
 using System.Linq;
-using System.Runtime.InteropServices;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
@@ -147,12 +146,10 @@ namespace Versus.Companion
                 throw new InvalidOperationException("Open the demo window before decoding it on the service.");
             var demo = labDemo;
             byte[] bytes = demo.Snapshot();
-            var local = DecodeDemoBytes(demo, bytes);
             var request = DemoDecodeRequest(bytes);
             var remote = await RuntimeServerClient.DecodeAsync(settings.RuntimeServerUrl, request, token);
             if (closing)
                 return;
-            string differences = local.IsAvailable ? CompareDemo(local.Value, demo, remote) : "local read " + local.Status + ": " + local.Detail;
             var report = new StringBuilder();
             report.AppendLine("REMOTE DECODE  " + settings.RuntimeServerUrl + "  ·  " + bytes.Length + " bytes");
             report.AppendLine("Source      mode " + request.Source.Mode + "  ·  game " + request.Source.GameId + "  ·  build " +
@@ -163,38 +160,15 @@ namespace Versus.Companion
             report.AppendLine("Speed       " + remote.Speed.ToString("0.##", CultureInfo.InvariantCulture));
             report.AppendLine("Position    " + new Vector3Value(remote.X, remote.Y, remote.Z));
             report.AppendLine("Heartbeat   " + remote.Heartbeat);
-            report.AppendLine("Sequence    " + remote.Sequence);
-            report.Append(differences.Length == 0
-                ? "Result      the service agrees with the local read of the same bytes."
-                : "Result      differs from the local read: " + differences);
+            report.Append("Sequence    " + remote.Sequence);
             labOutput.Text = report.ToString();
-            SetOperation(differences.Length == 0 ? "Service decode matches the local read." : "Service decode differs from the local read.");
+            SetOperation("Service decode shown.");
         }
 
         internal static DemoAdapter AttachDemo(DemoWindow demo)
         {
             return new DemoAdapter(new OwnedBufferReader(demo.Buffer, demo.Schema.Size, demo.SyncRoot), demo.Schema,
                 unchecked((ulong)demo.Buffer.ToInt64()), demo.Pid, demo.Session);
-        }
-
-        /// <summary>
-        /// Reads a copied block with the demo adapter, so the local result comes from exactly the
-        /// bytes sent to the service.
-        /// </summary>
-        internal static ReadResult<PlayerSnapshot> DecodeDemoBytes(DemoWindow demo, byte[] bytes)
-        {
-            IntPtr copy = Marshal.AllocHGlobal(bytes.Length);
-            try
-            {
-                Marshal.Copy(bytes, 0, copy, bytes.Length);
-                using (var adapter = new DemoAdapter(new OwnedBufferReader(copy, bytes.Length, new object()), demo.Schema,
-                    unchecked((ulong)copy.ToInt64()), demo.Pid, demo.Session))
-                    return adapter.ReadPlayer();
-            }
-            finally
-            {
-                Marshal.FreeHGlobal(copy);
-            }
         }
 
         internal static RuntimeDecodeRequest DemoDecodeRequest(byte[] bytes)
@@ -206,23 +180,6 @@ namespace Versus.Companion
                 Bytes = Convert.ToBase64String(bytes),
                 Source = new RuntimeSourceRequest { Mode = "demo", GameId = "versus.demo", BuildId = "v1", AdapterId = "versus.demo.v1" }
             };
-        }
-
-        /// <summary>Names each field where the service disagrees; empty when all agree.</summary>
-        internal static string CompareDemo(PlayerSnapshot local, DemoWindow demo, RuntimeRemoteSnapshot remote)
-        {
-            Guid session;
-            var differences = new[]
-            {
-                remote.Pid == demo.Pid ? null : "pid",
-                Guid.TryParse(remote.Session, out session) && session == demo.Session ? null : "session",
-                remote.Name == local.Name ? null : "name",
-                remote.Speed == local.Speed ? null : "speed",
-                remote.X == local.Position.X && remote.Y == local.Position.Y && remote.Z == local.Position.Z ? null : "position",
-                remote.Heartbeat == local.Heartbeat.ToString(CultureInfo.InvariantCulture) ? null : "heartbeat",
-                remote.Sequence == local.Sequence ? null : "sequence"
-            };
-            return string.Join(", ", differences.Where(delegate (string item) { return item != null; }));
         }
 
         internal static string DescribeAdapters(DemoAdapter demo)

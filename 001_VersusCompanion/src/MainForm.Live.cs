@@ -1,7 +1,6 @@
 using System;
 using System.Diagnostics;
 using System.Globalization;
-using System.Runtime.InteropServices;
 using System.Windows.Forms;
 using Versus.Runtime;
 
@@ -148,15 +147,12 @@ namespace Versus.Companion
             private const byte Shift = 0x10, F5 = 0x74, ShiftScan = 0x2A, F5Scan = 0x3F;
             private const uint KeyUp = 0x0002;
 
-            [DllImport("user32.dll")]
-            private static extern void keybd_event(byte key, byte scan, uint flags, UIntPtr extra);
-
             public static void Send()
             {
-                keybd_event(Shift, ShiftScan, 0, UIntPtr.Zero);
-                keybd_event(F5, F5Scan, 0, UIntPtr.Zero);
-                keybd_event(F5, F5Scan, KeyUp, UIntPtr.Zero);
-                keybd_event(Shift, ShiftScan, KeyUp, UIntPtr.Zero);
+                NativeMethods.keybd_event(Shift, ShiftScan, 0, UIntPtr.Zero);
+                NativeMethods.keybd_event(F5, F5Scan, 0, UIntPtr.Zero);
+                NativeMethods.keybd_event(F5, F5Scan, KeyUp, UIntPtr.Zero);
+                NativeMethods.keybd_event(Shift, ShiftScan, KeyUp, UIntPtr.Zero);
             }
         }
     }

@@ -4,8 +4,9 @@ using System.Runtime.InteropServices;
 namespace Versus.Companion
 {
     /// <summary>
-    /// user32 calls for the client's main window. Where user32 lacks them (mono has no such
-    /// entry points) they answer false, so a window there is never visible, minimized or focused.
+    /// user32 calls for the client's main window and the keys sent to it. Where user32 lacks them
+    /// (mono has no such entry points) they answer false, so a window there is never visible,
+    /// minimized or focused.
     /// </summary>
     internal static class NativeMethods
     {
@@ -45,6 +46,16 @@ namespace Versus.Companion
             catch (DllNotFoundException) { return false; }
         }
 
+        [StructLayout(LayoutKind.Sequential)]
+        internal struct WindowRect
+        {
+            public int Left, Top, Right, Bottom;
+        }
+
+        [DllImport("user32.dll", SetLastError = true)]
+        internal static extern bool GetWindowRect(IntPtr window, out WindowRect rect);
+        [DllImport("user32.dll")]
+        internal static extern void keybd_event(byte key, byte scan, uint flags, UIntPtr extra);
         [DllImport("user32.dll")]
         private static extern uint GetWindowThreadProcessId(IntPtr window, out uint pid);
         [DllImport("user32.dll")]

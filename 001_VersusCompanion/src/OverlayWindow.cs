@@ -1,6 +1,5 @@
 using System;
 using System.Drawing;
-using System.Runtime.InteropServices;
 using System.Windows.Forms;
 
 namespace Versus.Companion
@@ -11,15 +10,6 @@ namespace Versus.Companion
     /// </summary>
     internal sealed class OverlayWindow : Form
     {
-        [StructLayout(LayoutKind.Sequential)]
-        private struct WindowRect
-        {
-            public int Left, Top, Right, Bottom;
-        }
-
-        [DllImport("user32.dll", SetLastError = true)]
-        private static extern bool GetWindowRect(IntPtr window, out WindowRect rect);
-
         private string caption = "VERSUS", detail = "";
         private int accentIndex;
 
@@ -56,11 +46,11 @@ namespace Versus.Companion
         /// <summary>The outer screen bounds of a window, or false when they cannot be read.</summary>
         public static bool TryGetWindowBounds(IntPtr window, out Rectangle bounds)
         {
-            WindowRect rect;
+            NativeMethods.WindowRect rect;
             bounds = Rectangle.Empty;
             try
             {
-                if (!GetWindowRect(window, out rect))
+                if (!NativeMethods.GetWindowRect(window, out rect))
                     return false;
             }
             catch (Exception ex) when (ex is DllNotFoundException || ex is EntryPointNotFoundException)

@@ -4,7 +4,6 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
-using System.Reflection;
 using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
@@ -12,6 +11,7 @@ using System.Threading.Tasks;
 using System.Windows.Forms;
 using Versus.Companion;
 using Xunit;
+using static Versus.Tests.FormMembers;
 
 namespace Versus.Tests
 {
@@ -92,7 +92,7 @@ namespace Versus.Tests
         }
 
         [Fact]
-        public async Task LoadAsync_keeps_the_live_copy_and_falls_back_to_it_when_the_server_stops()
+        public async Task LoadAsyncKeepsTheLiveCopyAndFallsBackToItWhenTheServerStops()
         {
             using (var client = new GameCatalogueClient())
             {
@@ -112,7 +112,7 @@ namespace Versus.Tests
         }
 
         [Fact]
-        public async Task LoadAsync_refuses_a_catalogue_or_logo_the_manifest_does_not_name()
+        public async Task LoadAsyncRefusesACatalogueOrLogoTheManifestDoesNotName()
         {
             using (var client = new GameCatalogueClient())
             {
@@ -129,7 +129,7 @@ namespace Versus.Tests
         }
 
         [Fact]
-        public async Task GetAsync_reads_the_backend_catalogue()
+        public async Task GetAsyncReadsTheBackendCatalogue()
         {
             using (var client = new GameCatalogueClient())
             using (var server = new Server(FourGames, new byte[0]))
@@ -146,7 +146,7 @@ namespace Versus.Tests
         [InlineData("duplicate")]
         [InlineData("image")]
         [InlineData("capabilities")]
-        public void Parse_refuses_catalogues_the_page_cannot_show(string json)
+        public void ParseRefusesCataloguesThePageCannotShow(string json)
         {
             string a = Entry("a", "C", "", "");
             byte[] data = json == "duplicate" ? Feed(a, a) : json == "image" ? Feed(Entry("a", "C", "", "", "../../outside.svg")) :
@@ -155,7 +155,7 @@ namespace Versus.Tests
         }
 
         [Fact]
-        public void The_page_shows_the_embedded_copy_then_filters_searches_expands_and_opens_a_catalogue()
+        public void ThePageShowsTheEmbeddedCopyThenFiltersSearchesExpandsAndOpensACatalogue()
         {
             WindowThread.Run(() =>
             {
@@ -200,10 +200,5 @@ namespace Versus.Tests
                 }
             });
         }
-
-        const BindingFlags Private = BindingFlags.Instance | BindingFlags.NonPublic;
-        static object Get(MainForm form, string name) => typeof(MainForm).GetField(name, Private).GetValue(form);
-        static void Set(MainForm form, string name, object value) => typeof(MainForm).GetField(name, Private).SetValue(form, value);
-        static void Call(MainForm form, string name, params object[] args) => typeof(MainForm).GetMethod(name, Private).Invoke(form, args);
     }
 }

@@ -2,7 +2,6 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using System.Runtime.Serialization.Json;
 using System.Text;
 using System.Threading;
@@ -11,6 +10,7 @@ using System.Windows.Forms;
 using Versus.Companion;
 using Versus.Runtime;
 using Xunit;
+using static Versus.Tests.FormMembers;
 
 namespace Versus.Tests
 {
@@ -150,22 +150,18 @@ namespace Versus.Tests
             {
                 string player = Path.Combine(folder, "RobloxPlayerBeta.exe");
                 File.Copy("/bin/sleep", player);
-                WindowThread.Run(() =>
+                // The companion starts its signature helper as the running program's own file, which
+                // under the test host is the host, so the launch runs in a process of this assembly.
+                var info = new ProcessStartInfo(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Versus.Tests.exe"), "--launch \"" + player + "\"")
+                { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
+                using (var launcher = Process.Start(info))
                 {
-                    using (var form = new MainForm())
-                    {
-                        ((CompanionSettings)Get(form, "settings")).PlayerPath = player;
-                        var launch = (Task)form.GetType().GetMethod("LaunchSelected", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(form, new object[] { CancellationToken.None });
-                        // The helper may take its whole 25 s limit before it fails.
-                        WindowThread.Pump(() => launch.IsCompleted, 60);
-                        Assert.Equal(player, ((Installation)((UiSelect)Get(form, "installed")).SelectedItem).Path);
-                        Assert.True(launch.IsFaulted);
-                        // The helper is Application.ExecutablePath: the companion answers "not approved"
-                        // with its reason; under a test host that program is the host, which fails as a helper.
-                        Assert.Matches("^(Player signature was not approved: .+|Signature helper failed|Windows signature verification timed out)", launch.Exception.InnerException.Message);
-                        Assert.DoesNotContain(((ScanResult)Get(form, "scan")).Processes, process => process.ImagePath == player);
-                    }
-                });
+                    var error = launcher.StandardError.ReadToEndAsync();
+                    string output = launcher.StandardOutput.ReadToEnd();
+                    launcher.WaitForExit();
+                    Assert.True(launcher.ExitCode == 0, error.Result);
+                    Assert.StartsWith("Player signature was not approved: ", output);
+                }
             }
             finally
             {
@@ -187,10 +183,37 @@ namespace Versus.Tests
                 folder = Path.GetDirectoryName(folder.TrimEnd(Path.DirectorySeparatorChar));
             return folder;
         }
+    }
 
-        private static object Get(object target, string name)
+    /// <summary>
+    /// The start of Versus.Tests.exe, for the launch test: it launches the given player from a
+    /// window of the companion and prints why the launch failed. The signature helper that the
+    /// launch starts is this program again, whose "--verify-signature" goes on to the companion's Main.
+    /// </summary>
+    internal static class LaunchProcess
+    {
+        [STAThread]
+        private static int Main(string[] args)
         {
-            return target.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(target);
+            if (args[0] == "--verify-signature")
+                return (int)typeof(MainForm).Assembly.EntryPoint.Invoke(null, new object[] { args });
+            string player = args[1], outcome = null;
+            WindowThread.Run(() =>
+            {
+                using (var form = new MainForm())
+                {
+                    ((CompanionSettings)Get(form, "settings")).PlayerPath = player;
+                    var launch = (Task)Call(form, "LaunchSelected", CancellationToken.None);
+                    // The helper may take its whole 25 s limit before it fails.
+                    WindowThread.Pump(() => launch.IsCompleted, 60);
+                    Assert.Equal(player, ((Installation)((UiSelect)Get(form, "installed")).SelectedItem).Path);
+                    Assert.True(launch.IsFaulted);
+                    Assert.DoesNotContain(((ScanResult)Get(form, "scan")).Processes, process => process.ImagePath == player);
+                    outcome = launch.Exception.InnerException.Message;
+                }
+            });
+            Console.Write(outcome);
+            return 0;
         }
     }
 }

@@ -8,6 +8,7 @@ using System.Threading.Tasks;
 using System.Windows.Forms;
 using Versus.Companion;
 using Xunit;
+using static Versus.Tests.FormMembers;
 
 // The window tests share one message loop, which belongs to one thread, and the user's settings
 // folder, so tests run one at a time on a single thread.
@@ -99,14 +100,26 @@ namespace Versus.Tests
             });
         }
 
-        private static object Get(object target, string name)
+    }
+
+    /// <summary>The private fields and methods of a window that the tests reach.</summary>
+    internal static class FormMembers
+    {
+        private const BindingFlags Private = BindingFlags.Instance | BindingFlags.NonPublic;
+
+        public static object Get(object target, string name)
         {
-            return target.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(target);
+            return target.GetType().GetField(name, Private).GetValue(target);
         }
 
-        private static object Call(object target, string name, params object[] args)
+        public static void Set(object target, string name, object value)
         {
-            return target.GetType().GetMethod(name, BindingFlags.Instance | BindingFlags.NonPublic).Invoke(target, args);
+            target.GetType().GetField(name, Private).SetValue(target, value);
+        }
+
+        public static object Call(object target, string name, params object[] args)
+        {
+            return target.GetType().GetMethod(name, Private).Invoke(target, args);
         }
     }
 

@@ -1,6 +1,4 @@
 using System;
-using System.Drawing;
-using System.Linq;
 using System.Threading;
 using Versus.Companion;
 using Versus.Runtime;
@@ -94,52 +92,21 @@ namespace Versus.Tests
         }
 
         [Fact]
-        public void ServiceDecodeAgreesWithTheLocalRead()
+        public void TheServiceDecodesWhatTheDemoWindowHolds()
         {
             WindowThread.Run(() =>
             {
                 using (var demo = Demo("Tester", 42, "1", "2", "3"))
                 {
-                    byte[] bytes = demo.Snapshot();
-                    var local = MainForm.DecodeDemoBytes(demo, bytes);
                     var decode = RuntimeServerClient.DecodeAsync(backend.Url,
-                        MainForm.DemoDecodeRequest(bytes), CancellationToken.None);
+                        MainForm.DemoDecodeRequest(demo.Snapshot()), CancellationToken.None);
                     WindowThread.Pump(() => decode.IsCompleted);
                     var remote = decode.GetAwaiter().GetResult();
-                    Assert.True(local.IsAvailable, local.Status + ": " + local.Detail);
-                    Assert.Equal("Tester", remote.Name);
-                    Assert.Equal("", MainForm.CompareDemo(local.Value, demo, remote));
+                    Assert.Equal(demo.NameInput.Editor.Text, remote.Name);
+                    Assert.Equal(demo.SpeedSlider.Value, remote.Speed);
+                    Assert.Equal(new[] { 1f, 2f, 3f }, new[] { remote.X, remote.Y, remote.Z });
                 }
             });
-        }
-    }
-
-    public class OverlayLayoutTests
-    {
-        [Theory]
-        [InlineData(0, 214, 114)]
-        [InlineData(1, 296, 114)]
-        [InlineData(2, 214, 217)]
-        [InlineData(3, 296, 217)]
-        public void OverlaySitsInItsCornerOfTheTarget(int anchor, int x, int y)
-        {
-            var target = new Rectangle(200, 100, 500, 255);
-            Assert.Equal(new Rectangle(x, y, 390, 124), OverlayLayout.Place(target, 390, 124, anchor, 14, 0));
-        }
-
-        [Fact]
-        public void OverlayStaysBelowTheClientsTitleBar()
-        {
-            var target = new Rectangle(200, 100, 500, 255);
-            Assert.Equal(144, OverlayLayout.Place(target, 390, 124, 1, 14, 30).Y);
-            Assert.Equal(217, OverlayLayout.Place(target, 390, 124, 3, 14, 30).Y);
-        }
-
-        [Fact]
-        public void OverlayShrinksToATooSmallTarget()
-        {
-            var target = new Rectangle(50, 60, 100, 50);
-            Assert.Equal(target, OverlayLayout.Place(target, 390, 124, 3, 14, 0));
         }
     }
 }

@@ -1,13 +1,13 @@
 using System;
 using System.Diagnostics;
 using System.IO;
-using System.Reflection;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using Versus.Companion;
 using Versus.Runtime;
 using Xunit;
+using static Versus.Tests.FormMembers;
 
 namespace Versus.Tests
 {
@@ -41,27 +41,17 @@ namespace Versus.Tests
 
     internal static class LiveForm
     {
-        public static object Call(MainForm form, string name)
-        {
-            return typeof(MainForm).GetMethod(name, BindingFlags.Instance | BindingFlags.NonPublic).Invoke(form, null);
-        }
-
-        public static T Get<T>(MainForm form, string name)
-        {
-            return (T)typeof(MainForm).GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(form);
-        }
-
         /// <summary>What the form's process timer does on each tick, with the given client picked.</summary>
         public static string Tick(MainForm form, int pid = 0)
         {
             if (pid != 0)
-                typeof(MainForm).GetField("selectedPid", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(form, pid);
+                Set(form, "selectedPid", pid);
             // ScanAsync continues through the window thread's message queue.
             var scan = (Task)Call(form, "ScanAsync");
             WindowThread.Pump(() => scan.IsCompleted);
             scan.GetAwaiter().GetResult();
             Call(form, "RefreshLiveTest");
-            return Get<RichTextBox>(form, "liveTestBox").Text;
+            return ((RichTextBox)Get(form, "liveTestBox")).Text;
         }
     }
 
@@ -78,7 +68,7 @@ namespace Versus.Tests
                     string report = LiveForm.Tick(form);
                     Assert.Contains("ClientDetected = False,", report);
                     Assert.DoesNotContain("Pid = ", report);
-                    Assert.StartsWith("Offline.", LiveForm.Get<UiMetric>(form, "liveClientMetric").AccessibleDescription);
+                    Assert.StartsWith("Offline.", ((UiMetric)Get(form, "liveClientMetric")).AccessibleDescription);
                 }
             });
         }
@@ -106,7 +96,7 @@ namespace Versus.Tests
                     Thread.Sleep(400);
                     string second = LiveForm.Tick(form, client.Process.Id);
                     Assert.Contains("CpuPercent = 0.0,", second);
-                    Assert.StartsWith("Running.", LiveForm.Get<UiMetric>(form, "liveClientMetric").AccessibleDescription);
+                    Assert.StartsWith("Running.", ((UiMetric)Get(form, "liveClientMetric")).AccessibleDescription);
                 }
             });
         }
@@ -118,13 +108,13 @@ namespace Versus.Tests
             {
                 using (var form = new MainForm())
                 {
-                    var settings = LiveForm.Get<CompanionSettings>(form, "settings");
+                    var settings = (CompanionSettings)Get(form, "settings");
                     settings.RobloxProcessPriority = 1;
                     settings.RobloxAutoApplyPriority = true;
                     LiveForm.Tick(form, client.Process.Id);
                     client.Process.Refresh();
                     Assert.Equal(ProcessPriorityClass.AboveNormal, client.Process.PriorityClass);
-                    Assert.Contains("runs at AboveNormal priority.", LiveForm.Get<Label>(form, "robloxPerformanceDetails").Text);
+                    Assert.Contains("runs at AboveNormal priority.", ((Label)Get(form, "robloxPerformanceDetails")).Text);
                 }
             });
         }
@@ -141,7 +131,7 @@ namespace Versus.Tests
                 using (var form = new MainForm())
                 {
                     LiveForm.Tick(form, client.Process.Id);
-                    var snapshot = (ProcessSnapshot)LiveForm.Call(form, "CurrentProcess");
+                    var snapshot = (ProcessSnapshot)Call(form, "CurrentProcess");
                     var opened = WindowsMemoryReader.OpenVerified(snapshot.Pid, snapshot.StartedUtc.Value.Ticks,
                         snapshot.ImagePath, WindowsMemoryReader.Sha256(snapshot.ImagePath));
                     Assert.False(opened.IsAvailable);

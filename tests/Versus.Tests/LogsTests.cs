@@ -1,12 +1,12 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using Versus.Companion;
 using Xunit;
+using static Versus.Tests.FormMembers;
 
 namespace Versus.Tests;
 
@@ -155,15 +155,5 @@ public sealed class LogsTests : IDisposable
         var poll = (Task)Call(form, "PollLogs");
         WindowThread.Pump(() => poll.IsCompleted);
         poll.GetAwaiter().GetResult();
-    }
-
-    private static object Get(object target, string name)
-    {
-        return typeof(MainForm).GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(target);
-    }
-
-    private static object Call(object target, string name, params object[] args)
-    {
-        return typeof(MainForm).GetMethod(name, BindingFlags.Instance | BindingFlags.NonPublic).Invoke(target, args);
     }
 }

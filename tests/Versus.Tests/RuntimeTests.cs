@@ -1,5 +1,4 @@
 using System;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Runtime.InteropServices;
@@ -57,7 +56,7 @@ public sealed class RuntimeTests : IDisposable
     [InlineData("\"uint32\"", "\"uint16\"")]
     [InlineData("\"id\": \"pid\"", "\"id\": \"size\"")]
     [InlineData("\"fields\"", "\"padding\": \"{pad}\", \"fields\"")]   // over 64 KiB
-    public void Schema_LoadRejectsInvalidLayouts(string from, string to)
+    public void ASchemaWithAnInvalidLayoutIsRejected(string from, string to)
     {
         string text = File.ReadAllText(DemoPath);
         to = to.Replace("{pad}", new string('x', 70000));
@@ -65,7 +64,7 @@ public sealed class RuntimeTests : IDisposable
     }
 
     [Fact]
-    public void SnapshotDecoder_DecodesFieldsAndRejectsBadValues()
+    public void TheDecoderReadsEachFieldAndRejectsBadValues()
     {
         var bytes = new byte[128];
         Floats(12.5f, float.NaN).CopyTo(bytes, 48);
@@ -94,7 +93,7 @@ public sealed class RuntimeTests : IDisposable
     }
 
     [Fact]
-    public void DemoAdapter_ReadsAConsistentSnapshot()
+    public void TheDemoAdapterReadsAConsistentSnapshot()
     {
         WriteDemo(6, 4242, 16f, session);
         using var adapter = new DemoAdapter(Reader(), demo, Base, 4242, session);
@@ -112,7 +111,7 @@ public sealed class RuntimeTests : IDisposable
     [InlineData(6, 4242, 16f, true, false, ReadStatus.BuildMismatch)]
     [InlineData(6, 4242, 100f, false, false, ReadStatus.Available)]     // inclusive bound
     [InlineData(6, 4242, 100.5f, false, false, ReadStatus.InvalidData)]
-    public void DemoAdapter_ReadPlayerChecksSequenceIdentityAndSpeed(int sequence, int pid, float speed, bool otherSession, bool changing, ReadStatus expected)
+    public void ReadingThePlayerChecksSequenceIdentityAndSpeed(int sequence, int pid, float speed, bool otherSession, bool changing, ReadStatus expected)
     {
         WriteDemo(sequence, pid, speed, otherSession ? Guid.NewGuid() : session);
         IMemoryReader reader = Reader();
@@ -212,7 +211,7 @@ public sealed class RuntimeTests : IDisposable
     }
 
     [Fact]
-    public void PortableExecutableProbe_ReadsX64HeadersAndRejectsOthers()
+    public void TheExecutableProbeReadsX64HeadersAndRejectsOthers()
     {
         WriteImage();
         using var reader = Reader();
@@ -227,7 +226,7 @@ public sealed class RuntimeTests : IDisposable
     }
 
     [Fact]
-    public void Profile_MatchesOnlyTheExactBuildIdentity()
+    public void AProfileMatchesOnlyTheExactBuildIdentity()
     {
         var profile = LoadProfile();
         WriteImage();
@@ -249,13 +248,13 @@ public sealed class RuntimeTests : IDisposable
     [InlineData("\"jobName\":32", "\"jobName\":65536", typeof(InvalidDataException))]
     [InlineData("Size\":16", "Size\":12", typeof(InvalidDataException))]
     [InlineData("\"id\":\"fake.test\",", "", typeof(SerializationException))]
-    public void Profile_LoadRejectsInvalidFiles(string from, string to, Type expected)
+    public void AnInvalidProfileFileIsRejected(string from, string to, Type expected)
     {
         Assert.Throws(expected, () => LoadProfile(Profile.Replace(from, to)));
     }
 
     [Fact]
-    public void Probes_ReadSchedulerAndLocalPlayer()
+    public void TheProbesReadTheSchedulerAndTheLocalPlayer()
     {
         WriteWorld(place: 99);
         var profile = LoadProfile();
@@ -279,7 +278,7 @@ public sealed class RuntimeTests : IDisposable
     [InlineData(99UL, false, true, 99UL, ReadStatus.WaitingForCharacter)]
     [InlineData(99UL, true, false, 99UL, ReadStatus.WaitingForCharacter)]   // still spawning
     [InlineData(99UL, true, true, 100UL, ReadStatus.InvalidData)]           // place mismatch
-    public void PlayerProbe_ReportsWhyNoPlayerWasRead(ulong place, bool character, bool rootPart, ulong expectedPlace, ReadStatus expected)
+    public void ThePlayerProbeReportsWhyNoPlayerWasRead(ulong place, bool character, bool rootPart, ulong expectedPlace, ReadStatus expected)
     {
         WriteWorld(place, character, rootPart);
         var profile = LoadProfile();
@@ -292,7 +291,7 @@ public sealed class RuntimeTests : IDisposable
     [InlineData("scheduler", ReadStatus.InvalidAddress)]    // null scheduler pointer
     [InlineData("jobs", ReadStatus.InvalidData)]            // job array begins after its end
     [InlineData("name", ReadStatus.InvalidData)]            // job name longer than the cap
-    public void SchedulerProbe_FailsInsteadOfThrowingOnBrokenMemory(string broken, ReadStatus expected)
+    public void TheSchedulerProbeFailsInsteadOfThrowingOnBrokenMemory(string broken, ReadStatus expected)
     {
         WriteWorld(place: 99);
         var profile = LoadProfile();
@@ -304,7 +303,7 @@ public sealed class RuntimeTests : IDisposable
     }
 
     [Fact]
-    public void DemoDescriptor_SavesOnceAndLoadsBack()
+    public void ADemoDescriptorIsSavedOnceAndLoadsBack()
     {
         string path = Path.Combine(folder, "demo.json");
         new DemoDescriptor { Pid = 4242, StartedUtcTicks = 5, AddressHex = "0x10", SessionId = session.ToString(), ImageSha256 = Sha, SchemaSha256 = Sha }.Save(path);
@@ -313,14 +312,5 @@ public sealed class RuntimeTests : IDisposable
         Assert.Equal(session.ToString(), loaded.SessionId);
         Assert.ThrowsAny<IOException>(() => new DemoDescriptor().Save(path));   // never overwritten
         Assert.Throws<InvalidDataException>(() => DemoDescriptor.Load(WriteFile("big.json", new string(' ', 8193))));
-    }
-
-    [Fact]
-    public void WindowsEntries_AnswerUnsupportedOffWindows()
-    {
-        if (Environment.OSVersion.Platform == PlatformID.Win32NT) return;
-        int pid = Process.GetCurrentProcess().Id;
-        Assert.Equal(ReadStatus.Unsupported, WindowsMemoryReader.OpenVerified(pid, 1, "/bin/sleep", Sha).Status);
-        Assert.Equal(ReadStatus.Unsupported, ProcessInspector.Inspect(pid).Status);
     }
 }
