@@ -16,10 +16,11 @@ namespace Versus.Companion
 
         /// <summary>
         /// Words that mark a credential: cookies (the game's session cookie is .ROBLOSECURITY),
-        /// tokens, tickets and authorization headers.
+        /// tokens, tickets and authorization headers. The JSON reader's "The token 'true' was
+        /// expected", the reason an unreadable settings file gives, names a syntax token, not a credential.
         /// </summary>
         private static readonly Regex credential = new Regex(
-            "cookie|token|ticket|authorization|roblosecurity", RegexOptions.IgnoreCase);
+            "cookie|token(?! '[^']*' was expected)|ticket|authorization|roblosecurity", RegexOptions.IgnoreCase);
         private static readonly string home = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
         private static readonly string user = Environment.UserName ?? "";
         /// <summary>

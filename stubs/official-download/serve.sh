@@ -39,7 +39,13 @@ trusted() {
 if [ "$1" = "--undo" ]; then
   unhost
   rm -f "$ca"
+  # The plain run has Mono's hook take the CA out of its stores; --fresh then drops the links it
+  # leaves in /etc/ssl/certs. Java's hook (ca-certificates-java) does not remove it, so keytool does.
+  trusted
   trusted --fresh
+  if command -v keytool >/dev/null; then
+    keytool -delete -cacerts -storepass changeit -alias debian:versus-official-download-ca.pem >/dev/null 2>&1 || true
+  fi
   rm -rf "$state"
   echo "removed the hosts lines and the stand-in CA"
   exit 0

@@ -43,9 +43,11 @@ namespace Versus.Tests
                 Assert.Equal(-1, loaded.RobloxFrameRateCap);
                 Assert.True(loaded.CheckUpdatesOnStartup);
 
-                File.WriteAllText(path, "{ not json");
+                File.WriteAllText(path, "{\"CheckUpdatesOnStartup\":tru@}");
                 loaded = CompanionSettings.Load(path, out warning);
                 Assert.StartsWith("Settings could not be read", warning);
+                // The reader's own reason, which the privacy filter lets through to the events.
+                Assert.EndsWith("but found 'tru@'.", Privacy.Redact(warning));
                 Assert.Equal("", loaded.PlayerPath);
                 Assert.Equal(88, loaded.OverlayOpacity);
             }

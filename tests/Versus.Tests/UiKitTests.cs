@@ -30,6 +30,7 @@ namespace Versus.Tests
         [Theory]
         [InlineData("Set-Cookie: session=abc")]
         [InlineData("[DFLog::HttpTrace] x-csrf-TOKEN 1f2e")]
+        [InlineData("Using token 'a1b2' for the session")]
         [InlineData("Authentication ticket issued: 9981")]
         [InlineData("authorization: Bearer eyJhbGciOi")]
         public void EveryCredentialWordOmitsTheWholeLineInAnyCase(string line)
