@@ -144,8 +144,7 @@ namespace Versus.Companion
         {
             if (labDemo == null)
                 throw new InvalidOperationException("Open the demo window before decoding it on the service.");
-            var demo = labDemo;
-            byte[] bytes = demo.Snapshot();
+            byte[] bytes = labDemo.Snapshot();
             var request = DemoDecodeRequest(bytes);
             var remote = await RuntimeServerClient.DecodeAsync(settings.RuntimeServerUrl, request, token);
             if (closing)

@@ -101,7 +101,6 @@ namespace Versus.Tests
                 }
             });
         }
-
     }
 
     /// <summary>The private fields and methods of a window that the tests reach.</summary>
