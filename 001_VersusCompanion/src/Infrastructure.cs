@@ -541,7 +541,7 @@ namespace Versus.Companion
             base.OnMouseDown(e);
             if (e.Button != MouseButtons.Left) return;
             Focus();
-            pressed = true;
+            pressed = Items.Count > 0;
             OpenPopup();
         }
         protected override void OnGotFocus(EventArgs e) { base.OnGotFocus(e); Invalidate(); }

@@ -153,7 +153,7 @@ namespace Versus.Companion {
                         lastLogRefreshUtc=DateTime.UtcNow;
                         // Keeps the newest 800 lines: 790 held plus 25 new drops the oldest 15.
                         logLines.AddRange(batch.Lines);if(logLines.Count>800)logLines.RemoveRange(0,logLines.Count-800);
-                        logView.Lines=logLines.ToArray();if(batch.Lines.Length>0)logView.ScrollToCaret();
+                        logView.Lines=logLines.ToArray();if(batch.Lines.Length>0){logView.SelectionStart=logView.TextLength;logView.ScrollToCaret();}
                         foreach(string warning in detector.Detect(batch))AddEvent("Compatibility warning: "+warning);
                     }catch(Exception exception){AddEvent("Log check failed: "+exception.Message);}
                 }

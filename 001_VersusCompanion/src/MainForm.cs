@@ -91,12 +91,13 @@ namespace Versus.Companion
                     BeginInvoke((Action)delegate
                     {
                         gameCatalogueCacheStatus = "Catalogue unavailable";
+                        // Rendered first, since rendering removes and disposes every card.
+                        RenderGameCatalogue();
                         gameCatalogueCards.SuspendLayout();
                         gameCatalogueCards.Controls.Clear();
                         gameCatalogueCards.Controls.Add(
                             new InfoState("Catalogue unavailable", ex.Message, UiIcon.Warning));
                         gameCatalogueCards.ResumeLayout();
-                        RenderGameCatalogue();
                         if (announce)
                             SetOperation("Game catalogue unavailable.");
                         NotifyShell("games", null);
@@ -346,7 +347,7 @@ namespace Versus.Companion
                 return;
             this.scan = scan;
             processes.SetItems(scan.Processes);
-            await PollLogs().ConfigureAwait(false);
+            await PollLogs();
             if (token.IsCancellationRequested || closing || liveTestBox == null)
                 return;
             RefreshLiveTest();

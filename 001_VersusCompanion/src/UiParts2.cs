@@ -96,7 +96,10 @@ namespace Versus.Companion
             {
                 // Clamps to 0 .. Count - VisibleRows so the last page is always full. Lists
                 // shorter than VisibleRows stay at 0.
+                int previous = firstIndex;
                 firstIndex = Math.Max(0, Math.Min(Math.Max(0, ownerSelect.Items.Count - VisibleRows), value));
+                // The pointer stays on the same row, so the hovered item moves with the scroll.
+                if (hoveredIndex >= 0) hoveredIndex += firstIndex - previous;
                 Invalidate();
             }
         }

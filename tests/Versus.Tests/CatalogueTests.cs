@@ -200,5 +200,24 @@ namespace Versus.Tests
                 }
             });
         }
+
+        [Fact]
+        public void AFirstLoadThatFailsShowsItsReasonOnThePage()
+        {
+            WindowThread.Run(() =>
+            {
+                using (var form = new MainForm())
+                {
+                    Assert.NotEqual(IntPtr.Zero, form.Handle);
+                    Set(form, "gameCatalogue", null);
+                    ((GameCatalogueClient)Get(form, "gameCatalogueClient")).Dispose();
+                    var load = (Task)Call(form, "LoadGameCatalogue", CancellationToken.None, false);
+                    WindowThread.Pump(() => load.IsCompleted && ((Label)Get(form, "gameCatalogueSource")).Text == "Catalogue unavailable");
+                    var shown = Assert.Single(((GameCatalogueGrid)Get(form, "gameCatalogueCards")).Controls.Cast<Control>());
+                    Assert.Equal("Catalogue unavailable", shown.AccessibleName);
+                    Assert.False(shown.IsDisposed);
+                }
+            });
+        }
     }
 }

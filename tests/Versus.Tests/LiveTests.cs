@@ -72,6 +72,25 @@ namespace Versus.Tests
                 }
             });
         }
+
+        [Fact]
+        public void RefreshClientReportsFromTheWindowThread()
+        {
+            WindowThread.Run(() =>
+            {
+                using (var form = new MainForm())
+                {
+                    var details = (Label)Get(form, "operationDetails");
+                    var writers = new System.Collections.Generic.HashSet<Thread>();
+                    details.TextChanged += delegate { writers.Add(Thread.CurrentThread); };
+                    var refresh = (Task)Call(form, "RefreshLiveTestNow", CancellationToken.None);
+                    WindowThread.Pump(() => refresh.IsCompleted);
+                    refresh.GetAwaiter().GetResult();
+                    Assert.Equal("Real Roblox client refreshed.", details.Text);
+                    Assert.Equal(new[] { Thread.CurrentThread }, writers);
+                }
+            });
+        }
     }
 
     [Collection("Live client")]

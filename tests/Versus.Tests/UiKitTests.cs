@@ -1,9 +1,11 @@
 using System;
 using System.Drawing;
 using System.IO;
+using System.Linq;
 using System.Windows.Forms;
 using Versus.Companion;
 using Xunit;
+using static Versus.Tests.FormMembers;
 
 namespace Versus.Tests
 {
@@ -94,6 +96,25 @@ namespace Versus.Tests
                 Assert.Equal("PID 4", select.SelectedItem);
                 select.SetItems(new string[0]);
                 Assert.Equal(-1, select.SelectedIndex);
+            });
+        }
+
+        [Fact]
+        public void AClickAfterTheWheelChoosesTheItemUnderThePointer()
+        {
+            WindowThread.Run(() =>
+            {
+                UiSelect select = new UiSelect();
+                select.SetItems(Enumerable.Range(0, 10).Select(item => "Item " + item).ToArray());
+                var list = new UiSelectList(select) { VisibleRows = 7 };
+                int chosen = -1;
+                list.ItemChosen += index => chosen = index;
+                int row = Ui.S(36);
+                Call(list, "OnMouseMove", new MouseEventArgs(MouseButtons.None, 0, 5, row + 5, 0));
+                Call(list, "OnMouseWheel", new MouseEventArgs(MouseButtons.None, 0, 5, row + 5, -120));
+                Assert.Equal(1, list.FirstIndex);
+                Call(list, "OnMouseDown", new MouseEventArgs(MouseButtons.Left, 1, 5, row + 5, 0));
+                Assert.Equal(2, chosen);
             });
         }
     }
