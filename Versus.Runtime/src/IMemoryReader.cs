@@ -3,7 +3,7 @@ using System;
 namespace Versus.Runtime
 {
     /// <summary>
-    /// Source names the backend and is passed into each result the shown readers return.
+    /// Source names the backend and is passed into each result the reader returns.
     /// </summary>
     public interface IMemoryReader : IDisposable
     {

@@ -7,7 +7,6 @@ using System.Runtime.Serialization.Json;
 using System.Text;
 
 namespace Versus.Runtime {
-    // RobloxProfiles.cs
     /// <summary>
     /// Exact-build layout for one Roblox client, read from a local JSON file. Every identity field
     /// must match the running executable before any offset is followed. No profile ships with the

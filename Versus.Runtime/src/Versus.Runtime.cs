@@ -11,7 +11,6 @@ using System.Runtime.CompilerServices;
 using System.Text;
 
 namespace Versus.Runtime {
-    // ReadResult.cs
     /// <summary>
     /// Explicit result contract for every foreign-memory read. Never encode process
     /// exit, unsupported features and a legitimately unavailable value as the same
@@ -67,7 +66,6 @@ namespace Versus.Runtime {
         }
     }
 
-    // PlayerModels.cs
     [DataContract]
     public sealed class Vector3Value {
         [DataMember]
@@ -108,7 +106,6 @@ namespace Versus.Runtime {
         }
     }
 
-    // SchemaAndSnapshot.cs
     /// <summary>
     /// Data-only versioned layout. It deliberately accepts a tiny primitive set;
     /// no executable members, pointers chains, expressions or arbitrary scripts.
@@ -242,7 +239,6 @@ namespace Versus.Runtime {
         }
     }
 
-    // Plugins.cs
     /// <summary>Adapter for the test target's fixed, validated 128-byte snapshot.</summary>
     public sealed class DemoAdapter : IGameAdapter, IDisposable {
         private readonly IMemoryReader reader;
@@ -412,8 +408,7 @@ namespace Versus.Runtime {
         }
     }
 
-    // MemoryProbes.cs
-    /// <summary>One committed private snapshot. Header fields are copied, not live.</summary>
+    /// <summary>One memory region as the system reported it. The fields are copied, not live.</summary>
     public sealed class MemoryRegionObservation {
         public ulong BaseAddress { get; internal set; }
         public ulong Size { get; internal set; }
@@ -514,7 +509,6 @@ namespace Versus.Runtime {
         }
     }
 
-    // ProcessMetadata.cs
     /// <summary>Observational data from OS inspection only. It requires no injected code.</summary>
     [DataContract]
     public sealed class ProcessObservation {

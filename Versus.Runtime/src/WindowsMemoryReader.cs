@@ -69,7 +69,7 @@ namespace Versus.Runtime
             {
                 // Flag 0 asks for a Win32 path rather than a native device path, so the result can
                 // be compared with an ordinary file path.
-                const uint unicodeNativePath = 0;
+                const uint win32PathFormat = 0;
                 long created;
                 long exited;
                 long kernel;
@@ -83,7 +83,7 @@ namespace Versus.Runtime
                 if (WaitForSingleObject(handle, 0) != WAIT_TIMEOUT)
                     throw new InvalidOperationException("Target is not running.");
                 if (!GetProcessTimes(handle, out created, out exited, out kernel, out user)
-                    || !QueryFullProcessImageName(handle, unicodeNativePath, image, ref size))
+                    || !QueryFullProcessImageName(handle, win32PathFormat, image, ref size))
                     throw new Win32Exception(Marshal.GetLastWin32Error());
                 // The start time guards against PID reuse, because a new process with the same ID
                 // has a different creation time. The hash is taken from the file at the reported
@@ -120,7 +120,7 @@ namespace Versus.Runtime
                 // This rejects reads above 1 MiB and any address where address + length would pass
                 // long.MaxValue, e.g. long.MaxValue - 10 with length 16.
                 if (address == 0 || address > (ulong)long.MaxValue || length < 1 || length > MaximumRead
-                    || address > (ulong)((long)(long.MaxValue - length)))
+                    || address > (ulong)(long.MaxValue - length))
                     return ReadResult<byte[]>.Fail(ReadStatus.InvalidAddress, "Invalid address or read length; maximum is 1 MiB.", Source);
                 if (WaitForSingleObject(handle, 0) != WAIT_TIMEOUT)
                     return ReadResult<byte[]>.Fail(ReadStatus.ProcessExited, "Target has exited or is unavailable.", Source);
