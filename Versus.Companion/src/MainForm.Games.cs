@@ -60,7 +60,7 @@ namespace Versus.Companion
             };
             card.Controls.Add(new UiRow(
                 gameCatalogueLogo,
-                Decorate(this.SimpleButton("Refresh catalogue", delegate { RefreshGameCatalogueTask(); }, 190), UiIcon.Refresh, true)));
+                Decorate(this.SimpleButton("Refresh catalogue", delegate { StartGameCatalogueRefresh(); }, 190), UiIcon.Refresh, true)));
             page.Controls.Add(card);
 
             gameCatalogueCards = new GameCatalogueGrid(300);

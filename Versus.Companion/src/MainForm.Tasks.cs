@@ -1,10 +1,16 @@
 using System;
+using System.Diagnostics;
+using System.Globalization;
+using System.IO;
+using System.Threading;
+using System.Threading.Tasks;
+using Versus.Runtime;
 
 namespace Versus.Companion;
 
 internal sealed partial class MainForm : UiWindow
 {
-    private async System.Threading.Tasks.Task PollLogs()
+    private async Task PollLogs()
     {
         if (closing || importedLog)
         {
@@ -12,12 +18,12 @@ internal sealed partial class MainForm : UiWindow
         }
         // The revision is captured before the await, so a batch read from a log source that was
         // switched during the read is dropped at the check below.
-        var generation = logSourceRevision;
+        var revision = logSourceRevision;
         var folder = string.IsNullOrWhiteSpace(settings.LogFolder) ? AppPaths.RobloxLogs : settings.LogFolder;
-        var batch = await System.Threading.Tasks.Task.Run(() => ReadLogBatch(folder));
+        var batch = await Task.Run(() => ReadLogBatch(folder));
         // Re-checked after the await: the form may be closing, a log may have been imported, or
         // the source may have changed while the read ran.
-        if (closing || importedLog || generation != logSourceRevision)
+        if (closing || importedLog || revision != logSourceRevision)
         {
             return;
         }
@@ -70,10 +76,10 @@ internal sealed partial class MainForm : UiWindow
 
     private async void CopyResults()
     {
-        await Run("Copy results", _ => { CopyResultSummary(); return System.Threading.Tasks.Task.FromResult(0); });
+        await Run("Copy results", _ => { CopyResultSummary(); return Task.FromResult(0); });
     }
 
-    private async System.Threading.Tasks.Task LoadBackendGameCatalogue(System.Threading.CancellationToken token, bool announce)
+    private async Task LoadBackendGameCatalogue(CancellationToken token, bool announce)
     {
         GameCatalogueFeed refreshed = await gameCatalogueClient.GetAsync(settings.RuntimeServerUrl, token);
         // The catalogue is fetched asynchronously, so the form may be closing by the time it
@@ -98,7 +104,7 @@ internal sealed partial class MainForm : UiWindow
         SetOperation("Game catalogue is up to date.");
     }
 
-    private async void RefreshGameCatalogueTask()
+    private async void StartGameCatalogueRefresh()
     {
         if (closing)
         {
@@ -122,7 +128,7 @@ internal sealed partial class MainForm : UiWindow
         }
     }
 
-    private async System.Threading.Tasks.Task RefreshLiveTestTask(System.Threading.CancellationToken token)
+    private async Task RefreshLiveTestTask(CancellationToken token)
     {
         // Cancellation is checked before and after the scan, so a cancelled refresh never updates
         // the report.
@@ -135,10 +141,10 @@ internal sealed partial class MainForm : UiWindow
 
     private sealed class LiveMemoryVerification
     {
-        public Versus.Runtime.PortableExecutableObservation Image { get; set; }
-        public Versus.Runtime.RobloxSchedulerObservation Scheduler { get; set; }
+        public PortableExecutableObservation Image { get; set; }
+        public RobloxSchedulerObservation Scheduler { get; set; }
         public string ProfileId { get; set; } = "";
-        public Versus.Runtime.ReadResult<Versus.Runtime.RobloxPlayerObservation> Player { get; set; }
+        public ReadResult<RobloxPlayerObservation> Player { get; set; }
         public int PlayerAttempts { get; set; }
     }
 
@@ -146,7 +152,7 @@ internal sealed partial class MainForm : UiWindow
     /// Runs only after the user agrees. Results are applied only if the same process, matched by
     /// PID and start time, is still selected afterwards.
     /// </summary>
-    private async System.Threading.Tasks.Task VerifyBuildMemory(System.Threading.CancellationToken token)
+    private async Task VerifyBuildMemory(CancellationToken token)
     {
         ProcessSnapshot process = CurrentProcess();
         if (process == null)
@@ -167,7 +173,7 @@ internal sealed partial class MainForm : UiWindow
         ulong expected;
         // NumberStyles.None accepts bare digits only: no sign, no whitespace. A place that does
         // not parse gives null to the player probe.
-        ulong? expectedPlace = ulong.TryParse(evidence.Place, System.Globalization.NumberStyles.None, System.Globalization.CultureInfo.InvariantCulture, out expected)
+        ulong? expectedPlace = ulong.TryParse(evidence.Place, NumberStyles.None, CultureInfo.InvariantCulture, out expected)
             ? expected
             : (ulong?)null;
         // Declining returns without an error and leaves earlier probe results unchanged.
@@ -181,31 +187,31 @@ internal sealed partial class MainForm : UiWindow
             return;
         }
 
-        var verification = await System.Threading.Tasks.Task.Run(() =>
+        var verification = await Task.Run(() =>
         {
             token.ThrowIfCancellationRequested();
             ulong imageBase;
             string processImagePath;
-            using (var system = System.Diagnostics.Process.GetProcessById(pid))
+            using (var clientProcess = Process.GetProcessById(pid))
             {
-                if (system.HasExited)
+                if (clientProcess.HasExited)
                 {
                     throw new InvalidOperationException("The selected Roblox process exited.");
                 }
-                imageBase = unchecked((ulong)system.MainModule.BaseAddress.ToInt64());
-                processImagePath = system.MainModule.FileName;
+                imageBase = unchecked((ulong)clientProcess.MainModule.BaseAddress.ToInt64());
+                processImagePath = clientProcess.MainModule.FileName;
             }
             // Confirms that this PID still hosts the selected executable, comparing full paths
             // case-insensitively.
-            if (!string.Equals(System.IO.Path.GetFullPath(processImagePath), System.IO.Path.GetFullPath(imagePath), StringComparison.OrdinalIgnoreCase))
+            if (!string.Equals(Path.GetFullPath(processImagePath), Path.GetFullPath(imagePath), StringComparison.OrdinalIgnoreCase))
             {
                 throw new InvalidOperationException("The selected module path changed before the memory probe.");
             }
 
             // The hash is taken once and used both to open the process and to match the profile,
             // so both checks see the same file.
-            string observedImageSha = Versus.Runtime.WindowsMemoryReader.Sha256(imagePath);
-            var opened = Versus.Runtime.WindowsMemoryReader.OpenVerified(
+            string observedImageSha = WindowsMemoryReader.Sha256(imagePath);
+            var opened = WindowsMemoryReader.OpenVerified(
                 pid,
                 startedTicks,
                 imagePath,
@@ -214,7 +220,7 @@ internal sealed partial class MainForm : UiWindow
             {
                 throw new InvalidOperationException(opened.Status + ": " + opened.Detail);
             }
-            using (Versus.Runtime.WindowsMemoryReader reader = opened.Value)
+            using (WindowsMemoryReader reader = opened.Value)
             {
                 var region = reader.QueryRegion(imageBase);
                 if (!region.IsAvailable || !region.Value.Readable)
@@ -223,13 +229,13 @@ internal sealed partial class MainForm : UiWindow
                         ? "The executable header region is not readable."
                         : region.Status + ": " + region.Detail);
                 }
-                var image = Versus.Runtime.PortableExecutableProbe.Inspect(reader, imageBase);
+                var image = PortableExecutableProbe.Inspect(reader, imageBase);
                 if (!image.IsAvailable)
                 {
                     throw new InvalidOperationException(image.Status + ": " + image.Detail);
                 }
                 var result = new LiveMemoryVerification { Image = image.Value };
-                string buildFolder = System.IO.Path.GetFileName(System.IO.Path.GetDirectoryName(imagePath));
+                string buildFolder = Path.GetFileName(Path.GetDirectoryName(imagePath));
                 // A folder that is not a recognised build ends with only the header result.
                 // Scheduler stays null and ProfileId stays empty.
                 if (DownloadPolicy.BuildFromFolder(buildFolder).Length == 0)
@@ -238,22 +244,22 @@ internal sealed partial class MainForm : UiWindow
                 }
                 // For example, folder "version-abc" looks for compatibility\roblox-abc.json beside
                 // the application.
-                string profilePath = System.IO.Path.Combine(
+                string profilePath = Path.Combine(
                     AppDomain.CurrentDomain.BaseDirectory,
                     "compatibility",
                     "roblox-" + buildFolder.Substring("version-".Length) + ".json");
                 // A missing profile is not an error. Only a present profile that does not match
                 // aborts the probe.
-                if (!System.IO.File.Exists(profilePath))
+                if (!File.Exists(profilePath))
                 {
                     return result;
                 }
-                var profile = Versus.Runtime.RobloxMemoryProfile.Load(profilePath);
-                if (!profile.Matches(buildFolder, selectedVersion, System.IO.Path.GetFileName(imagePath), observedImageSha, image.Value))
+                var profile = RobloxMemoryProfile.Load(profilePath);
+                if (!profile.Matches(buildFolder, selectedVersion, Path.GetFileName(imagePath), observedImageSha, image.Value))
                 {
                     throw new InvalidOperationException("BuildMismatch: the scheduler profile does not match the exact executable identity.");
                 }
-                var scheduler = Versus.Runtime.RobloxSchedulerProbe.Inspect(reader, imageBase, profile);
+                var scheduler = RobloxSchedulerProbe.Inspect(reader, imageBase, profile);
                 if (!scheduler.IsAvailable)
                 {
                     throw new InvalidOperationException(scheduler.Status + ": " + scheduler.Detail);
@@ -266,11 +272,11 @@ internal sealed partial class MainForm : UiWindow
                 for (int attempt = 1; attempt <= maximumPlayerAttempts; attempt++)
                 {
                     token.ThrowIfCancellationRequested();
-                    var playerObservation = Versus.Runtime.RobloxPlayerProbe.Inspect(reader, imageBase, profile, expectedPlace);
+                    var playerObservation = RobloxPlayerProbe.Inspect(reader, imageBase, profile, expectedPlace);
                     result.Player = playerObservation;
                     result.PlayerAttempts = attempt;
                     if (playerObservation.IsAvailable
-                        || playerObservation.Status != Versus.Runtime.ReadStatus.WaitingForCharacter
+                        || playerObservation.Status != ReadStatus.WaitingForCharacter
                         || attempt == maximumPlayerAttempts)
                     {
                         break;
@@ -305,7 +311,7 @@ internal sealed partial class MainForm : UiWindow
             ? "NoPlayerLayout"
             : verification.Player.IsAvailable
                 ? "Verified"
-                : verification.Player.Status == Versus.Runtime.ReadStatus.WaitingForCharacter
+                : verification.Player.Status == ReadStatus.WaitingForCharacter
                     ? "WaitingForCharacter: " + verification.Player.Detail
                     : verification.Player.Status + ": " + verification.Player.Detail;
         liveBuildProfileId = verification.ProfileId;
@@ -315,7 +321,7 @@ internal sealed partial class MainForm : UiWindow
             + "  -  " + verified.Format
             + "  -  " + verified.Sections + " sections"
             + "\nModule 0x" + verified.ModuleBase.ToString("X")
-            + "  -  image " + (verified.SizeOfImage / 1048576.0).ToString("0.0", System.Globalization.CultureInfo.InvariantCulture) + " MiB"
+            + "  -  image " + (verified.SizeOfImage / 1048576.0).ToString("0.0", CultureInfo.InvariantCulture) + " MiB"
             + "  -  timestamp 0x" + verified.Timestamp.ToString("X8")
             + "\n" + (verification.Scheduler == null
                 ? "No exact scheduler profile is installed for this build."
@@ -325,7 +331,7 @@ internal sealed partial class MainForm : UiWindow
                     + "  -  " + verification.PlayerAttempts + " attempts"
                 : "Local player " + StreamerIdentity(livePlayerProbe.Name)
                     + "  -  " + livePlayerProbe.Position
-                    + "  -  health " + livePlayerProbe.Health.ToString("0.0", System.Globalization.CultureInfo.InvariantCulture)
+                    + "  -  health " + livePlayerProbe.Health.ToString("0.0", CultureInfo.InvariantCulture)
                     + "  -  " + verification.PlayerAttempts + " attempt"
                     + (verification.PlayerAttempts == 1 ? "" : "s"));
         tooltips.SetToolTip(liveMemoryDetails, liveMemoryDetails.Text);
