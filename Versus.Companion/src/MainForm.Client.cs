@@ -14,7 +14,7 @@ internal sealed partial class MainForm : UiWindow
     /// <summary>The process the user picked; 0 follows the first one.</summary>
     private int selectedPid;
     /// <summary>What the lists were last filled from; see ScanAsync.</summary>
-    private string listIdentity, installIdentity;
+    private string processListIdentity, installIdentity;
     /// <summary>Set when a new player was chosen, so the next scan selects the first installation: the chosen one.</summary>
     private bool resetInstallationChoice;
     private bool updatingLists;

@@ -59,15 +59,15 @@ namespace Versus.Companion {
             // throws.
             updatingLists=true;
             try{
-                if(nextProcessIdentity!=listIdentity){
+                if(nextProcessIdentity!=processListIdentity){
                     processes.Items.Clear();
                     foreach(ProcessSnapshot p in scan.Processes)processes.Items.Add(p);
                     // Keeps the same process by Pid, otherwise selects the first one, or -1 when
                     // the list is empty.
                     int keep=scan.Processes.FindIndex(p=>p.Pid==selectedPid);
                     processes.SelectedIndex=keep>=0?keep:(scan.Processes.Count>0?0:-1);
-                    selectedPid=processes.SelectedItem is ProcessSnapshot ? ((ProcessSnapshot)processes.SelectedItem).Pid : 0;
-                    listIdentity=nextProcessIdentity;
+                    selectedPid=processes.SelectedItem is ProcessSnapshot picked ? picked.Pid : 0;
+                    processListIdentity=nextProcessIdentity;
                 }
                 if(nextInstallIdentity!=installIdentity || resetInstallationChoice){
                     // A pending reset ignores the previous choice and selects the first

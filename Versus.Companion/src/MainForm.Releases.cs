@@ -25,9 +25,9 @@ internal sealed partial class MainForm : UiWindow
         // The form may have closed during the await, so its controls are left untouched.
         if (closing) return;
         latestRelease = ReleaseFeedClient.Latest(feed);
-        // A missing release counts as equal to the installed 1.0.0, so no update is offered. For
+        // A missing release counts as equal to the installed version, so no update is offered. For
         // example, "1.2.0" gives a positive result and marks an update as available.
-        int comparison = latestRelease is null ? 0 : ReleaseFeedClient.CompareVersions(latestRelease.Version, "1.0.0");
+        int comparison = latestRelease is null ? 0 : ReleaseFeedClient.CompareVersions(latestRelease.Version, AppPaths.AppVersion);
         bool available = comparison > 0;
         string verificationDetail = latestRelease is null
             ? "No stable release information is available."
@@ -38,7 +38,7 @@ internal sealed partial class MainForm : UiWindow
                 : comparison < 0
                     ? "This build is newer than the published stable release."
                     : "You are on the latest stable release.";
-        releaseDetails.Text = "Installed: 1.0.0  |  Backend stable: " + (latestRelease is null ? "Unavailable" : latestRelease.Version) + "\n" + verificationDetail;
+        releaseDetails.Text = "Installed: " + AppPaths.AppVersion + "  |  Backend stable: " + (latestRelease is null ? "Unavailable" : latestRelease.Version) + "\n" + verificationDetail;
         if (announce) AddEvent("Backend release information refreshed. Stable version: " + (latestRelease is null ? "Unavailable" : latestRelease.Version) + ".");
         SetOperation(available ? "A Versus update is available." : "Versus is up to date.");
         RefreshReleaseControls();
@@ -46,8 +46,8 @@ internal sealed partial class MainForm : UiWindow
 
     private async Task DownloadReleaseAsync(CancellationToken token)
     {
-        // An update is only downloaded when it is strictly newer than 1.0.0.
-        if (latestRelease is null || ReleaseFeedClient.CompareVersions(latestRelease.Version, "1.0.0") <= 0) throw new InvalidOperationException("No newer stable release is available.");
+        // An update is only downloaded when it is strictly newer than the installed version.
+        if (latestRelease is null || ReleaseFeedClient.CompareVersions(latestRelease.Version, AppPaths.AppVersion) <= 0) throw new InvalidOperationException("No newer stable release is available.");
         if (latestRelease.Package is null) throw new InvalidOperationException("The backend announced this release but has not published a package yet.");
         var downloaded = await releaseFeedClient.DownloadAsync(settings.RuntimeServerUrl, latestRelease, DownloadProgress(), token);
         if (closing) return;

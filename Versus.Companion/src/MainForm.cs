@@ -308,9 +308,9 @@ namespace Versus.Companion
             {
                 // updatingLists suppresses this while the list is filled in code, so only a user's
                 // pick changes selectedPid.
-                if (!updatingLists && processes.SelectedItem is ProcessSnapshot)
+                if (!updatingLists && processes.SelectedItem is ProcessSnapshot picked)
                 {
-                    selectedPid = ((ProcessSnapshot)processes.SelectedItem).Pid;
+                    selectedPid = picked.Pid;
                     UpdateProcessDetails();
                 }
             };

@@ -20,20 +20,20 @@ public readonly List<LogDisplayEntry>Timeline=new List<LogDisplayEntry>();
 /// <summary>
 /// Rows are folded in order, so the last matching line sets each field.
 /// </summary>
-public static SessionEvidence From(IEnumerable<LogRow> rows){var s=new SessionEvidence();foreach(var row in rows){var d=LogPresentation.Describe(row);s.Entries++;
+public static SessionEvidence From(IEnumerable<LogRow> rows){var evidence=new SessionEvidence();foreach(var row in rows){var entry=LogPresentation.Describe(row);evidence.Entries++;
 // Rows without an event time never change LatestUtc.
-if(d.EventUtc!=null&&(s.LatestUtc==null||d.EventUtc.Value>s.LatestUtc.Value))s.LatestUtc=d.EventUtc;
-if(row.Category=="HTTP error")s.HttpErrors++;if(row.Category=="Rate limit")s.RateLimits++;if(row.Category=="Join failure")s.JoinFailures++;
-if(d.Module=="UpdateController"){var v=Regex.Match(row.Text,"\"version\"\\s*:\\s*\"(?<v>[^\"]+)\"");var b=Regex.Match(row.Text,"\"clientVersionUpload\"\\s*:\\s*\"(?<v>version-[a-z0-9]+)\"");if(v.Success)s.Version=v.Groups["v"].Value;if(b.Success)s.Build=b.Groups["v"].Value;}
-// Substring(15) drops the "D3D11 Adapter: " prefix, which is 15 chars. Vendor lines are excluded
-// so they do not overwrite the adapter name.
-if(d.Module=="Graphics"&&d.Message.StartsWith("D3D11 Adapter: ",StringComparison.Ordinal)&&!d.Message.StartsWith("D3D11 Adapter: Vendor ",StringComparison.Ordinal))s.Graphics=d.Message.Substring(15);
-if(row.Category=="Transport"){var match=Regex.Match(row.Text,"selectedTransport=(?<v>[a-zA-Z0-9]+)");if(match.Success)s.Transport=match.Groups["v"].Value;}
-if(d.Module=="Output"&&d.Message.Contains("! Joining game '")){var match=Regex.Match(row.Text," place (?<v>\\d+) at ");if(match.Success)s.Place=match.Groups["v"].Value;}
+if(entry.EventUtc!=null&&(evidence.LatestUtc==null||entry.EventUtc.Value>evidence.LatestUtc.Value))evidence.LatestUtc=entry.EventUtc;
+if(row.Category=="HTTP error")evidence.HttpErrors++;if(row.Category=="Rate limit")evidence.RateLimits++;if(row.Category=="Join failure")evidence.JoinFailures++;
+if(entry.Module=="UpdateController"){var version=Regex.Match(row.Text,"\"version\"\\s*:\\s*\"(?<v>[^\"]+)\"");var build=Regex.Match(row.Text,"\"clientVersionUpload\"\\s*:\\s*\"(?<v>version-[a-z0-9]+)\"");if(version.Success)evidence.Version=version.Groups["v"].Value;if(build.Success)evidence.Build=build.Groups["v"].Value;}
+// The "D3D11 Adapter: " prefix is dropped. Vendor lines are excluded so they do not overwrite the
+// adapter name.
+if(entry.Module=="Graphics"&&entry.Message.StartsWith("D3D11 Adapter: ",StringComparison.Ordinal)&&!entry.Message.StartsWith("D3D11 Adapter: Vendor ",StringComparison.Ordinal))evidence.Graphics=entry.Message.Substring("D3D11 Adapter: ".Length);
+if(row.Category=="Transport"){var match=Regex.Match(row.Text,"selectedTransport=(?<v>[a-zA-Z0-9]+)");if(match.Success)evidence.Transport=match.Groups["v"].Value;}
+if(entry.Module=="Output"&&entry.Message.Contains("! Joining game '")){var match=Regex.Match(row.Text," place (?<v>\\d+) at ");if(match.Success)evidence.Place=match.Groups["v"].Value;}
 // The timeline keeps the newest 32 markers. A connection attempt never replaces a "Join failed"
 // state, but later markers do.
-if(d.Marker.Length>0){s.Timeline.Add(d);if(s.Timeline.Count>32)s.Timeline.RemoveAt(0);if(d.Marker=="App menu")s.State="App menu";else if(d.Marker=="Join failed")s.State="Join failed";else if(d.Marker=="Disconnect reported")s.State="Disconnected";else if(d.Marker=="Launch requested"||d.Marker=="Joining requested place")s.State="Joining";else if(d.Marker=="Connection attempt"&&s.State!="Join failed")s.State="Attempt observed";}}
-return s;}
+if(entry.Marker.Length>0){evidence.Timeline.Add(entry);if(evidence.Timeline.Count>32)evidence.Timeline.RemoveAt(0);if(entry.Marker=="App menu")evidence.State="App menu";else if(entry.Marker=="Join failed")evidence.State="Join failed";else if(entry.Marker=="Disconnect reported")evidence.State="Disconnected";else if(entry.Marker=="Launch requested"||entry.Marker=="Joining requested place")evidence.State="Joining";else if(entry.Marker=="Connection attempt"&&evidence.State!="Join failed")evidence.State="Attempt observed";}}
+return evidence;}
 public string Report(){var builder=new StringBuilder();builder.AppendLine("BUFFERED LOG EVIDENCE").AppendLine("Not bound to the selected PID. App-stage markers do not confirm a game connection.");if(LatestUtc!=null)builder.AppendLine("Latest source timestamp (UTC): "+LatestUtc.Value.ToString("O"));builder.AppendLine("Join state: "+State).AppendLine("Client version: "+Version).AppendLine("Deployment: "+Build);builder.AppendLine("Graphics: "+Graphics).AppendLine("Selected transport: "+Transport).AppendLine("Requested place: "+Place);builder.AppendLine("Entries: "+Entries+" | Join failure lines: "+JoinFailures+" | HTTP error lines: "+HttpErrors+" | Rate-limit lines: "+RateLimits);builder.AppendLine("TIMELINE");foreach(var item in Timeline)builder.AppendLine(item.Time+" | "+item.Marker+" | "+(item.Row.Historical?"History":"Observed"));return builder.ToString();}
 }
 internal sealed class LogRow{public DateTime ObservedUtc;public bool Historical;public string Source="",Category="",Text="";public override string ToString(){return string.Format("{0:HH:mm:ss} [{1}{2}] {3}",ObservedUtc.ToLocalTime(),Historical?"history / ":"",Category,Text);}}
@@ -43,7 +43,7 @@ internal static class LogClassifier{
 /// Without that, HttpTraceError lines would become "Other error".
 /// </summary>
 public static string Classify(string text){
- if(text=="[Sensitive line omitted]")return "Privacy";
+ if(text==Privacy.Omitted)return "Privacy";
  if(text.Contains("[DFLog::NetworkClient]")&&text.Contains("Failed to connect to server"))return "Join failure";
  if(text.Contains("[DFLog::RbxTransportDummyClient]")&&text.Contains("Failed to establish connection"))return "Join failure";
  if(text.Contains("[DFLog::RbxTransportRnaExp]")&&text.Contains("Creating connection to"))return "Connection attempt";

@@ -214,8 +214,8 @@ namespace Versus.Companion
             }
 
             ValidatePackage(release.Package);
-            string signed = RuntimeServerClient.NormalizeBaseUrl(baseUrl);
-            Uri uri = new Uri(signed + "/" + release.Package.Path, UriKind.Absolute);
+            string root = RuntimeServerClient.NormalizeBaseUrl(baseUrl);
+            Uri uri = new Uri(root + "/" + release.Package.Path, UriKind.Absolute);
             AppPaths.Ensure();
             // Eight GUID hex characters keep repeated downloads of the same version in separate
             // folders, which FileMode.CreateNew below depends on.
@@ -247,8 +247,7 @@ namespace Versus.Companion
                                 "Update download returned HTTP " + (int)response.StatusCode + ".");
                         }
 
-                        long? contentLength = response.Content.Headers.ContentLength;
-                        long advertised = contentLength.HasValue ? contentLength.Value : -1;
+                        long advertised = response.Content.Headers.ContentLength ?? -1;
                         // A missing Content-Length becomes -1, and ValidatePackage requires at
                         // least 1024 bytes, so a response without a declared length is always
                         // rejected before anything is written.
@@ -291,11 +290,10 @@ namespace Versus.Companion
                                     .ConfigureAwait(false);
                                 if (progress != null)
                                 {
-                                    long copied = downloaded;
                                     // Example: 5,242,880 bytes shows as "5.0", formatted in the
                                     // current culture.
                                     progress.Report("Downloading update: "
-                                        + (copied / 1048576.0).ToString("0.0")
+                                        + (downloaded / 1048576.0).ToString("0.0")
                                         + " / " + (release.Package.Bytes / 1048576.0).ToString("0.0")
                                         + " MiB");
                                 }

@@ -104,7 +104,7 @@ namespace Versus.Companion
             // uses.
             if (index < 0 || index > 2) throw new ArgumentOutOfRangeException("index");
             if (string.IsNullOrWhiteSpace(expectedPath) ||
-                !string.Equals(Path.GetFileName(expectedPath), "RobloxPlayerBeta.exe", StringComparison.OrdinalIgnoreCase))
+                !string.Equals(Path.GetFileName(expectedPath), ProcessService.PlayerExecutable, StringComparison.OrdinalIgnoreCase))
             {
                 throw new InvalidDataException("The selected process is not a verified Roblox player executable.");
             }

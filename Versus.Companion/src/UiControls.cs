@@ -409,7 +409,7 @@ namespace Versus.Companion
         }
     }
 
-    internal sealed class UiItemCollection : System.Collections.Generic.IEnumerable<object>
+    internal sealed class UiItemCollection : IEnumerable<object>
     {
         private readonly UiSelect owner;
         private readonly List<object> values = new List<object>();
@@ -431,7 +431,7 @@ namespace Versus.Companion
         /// </summary>
         public void Clear() { values.Clear(); owner.ItemsCleared(); }
         public int IndexOf(object value) { return values.IndexOf(value); }
-        public System.Collections.Generic.IEnumerator<object> GetEnumerator() { return values.GetEnumerator(); }
+        public IEnumerator<object> GetEnumerator() { return values.GetEnumerator(); }
         System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() { return GetEnumerator(); }
     }
 

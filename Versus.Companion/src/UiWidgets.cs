@@ -150,8 +150,8 @@ namespace Versus.Companion
                 // Each 36 px row holds a 30 px box inset 3 px from the top.
                 Rectangle item = new Rectangle(Ui.S(5), row * itemHeight + Ui.S(3), Math.Max(1, Width - Ui.S(10)), Ui.S(30));
                 bool selected = index == ownerSelect.SelectedIndex;
-                bool active = index == hoveredIndex;
-                if (selected || active)
+                bool hovered = index == hoveredIndex;
+                if (selected || hovered)
                     Ui.Box(e.Graphics, item, selected ? Ui.Mix(Ui.SurfaceRaised, Ui.Accent, 0.12f) : Ui.Hover, selected ? Ui.Mix(Ui.Border, Ui.Accent, 0.35f) : Ui.Hover, Ui.S(6));
                 if (selected)
                     using (SolidBrush brush = new SolidBrush(Ui.Accent)) e.Graphics.FillRectangle(brush, item.X, item.Y + Ui.S(7), Ui.S(3), item.Height - Ui.S(14));
@@ -305,14 +305,14 @@ namespace Versus.Companion
         protected override void OnPaint(PaintEventArgs e)
         {
             e.Graphics.Clear(Parent == null ? Ui.Surface : Parent.BackColor);
-            int inset = Ui.S(10), longestX = inset, center = Height / 2;
+            int inset = Ui.S(10), center = Height / 2;
             // Uses the same 10 px inset as SetFromMouse so the thumb sits under the pointer.
             // Max(1, ...) avoids dividing by zero when Minimum equals Maximum.
             int thumbX = inset + (int)((double)(Width - inset * 2) * (Value - minimum) / Math.Max(1, maximum - minimum));
             using (Pen pen = new Pen(Ui.Border, Ui.S(4)) { StartCap = LineCap.Round, EndCap = LineCap.Round })
                 e.Graphics.DrawLine(pen, inset, center, Width - inset, center);
             using (Pen pen = new Pen(Enabled ? Ui.Accent : Ui.Faint, Ui.S(4)) { StartCap = LineCap.Round, EndCap = LineCap.Round })
-                e.Graphics.DrawLine(pen, inset, center, Math.Max(longestX, thumbX), center);
+                e.Graphics.DrawLine(pen, inset, center, Math.Max(inset, thumbX), center);
             e.Graphics.SmoothingMode = SmoothingMode.AntiAlias;
             using (SolidBrush brush = new SolidBrush(Enabled ? Ui.Accent : Ui.Faint))
                 e.Graphics.FillEllipse(brush, thumbX - Ui.S(7), center - Ui.S(7), Ui.S(14), Ui.S(14));
