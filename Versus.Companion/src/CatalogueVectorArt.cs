@@ -18,6 +18,7 @@ namespace Versus.Companion
   {
     public const int MaximumBytes = 128 * 1024;
     public const int MaximumShapes = 128;
+    private const int MaximumPointValues = 128;
     private const string SvgNamespace = "http://www.w3.org/2000/svg";
 
     private readonly float canvasWidth;
@@ -211,7 +212,7 @@ namespace Versus.Companion
         ValidateAttributes(element, "points", "fill", "stroke", "stroke-width", "opacity");
         var values = Numbers(Required(element, "points"), -1);
         // The list holds 4 to 128 numbers taken as x,y pairs, which gives 2 to 64 points.
-        if (values.Length < 4 || values.Length > MaximumShapes || values.Length % 2 != 0)
+        if (values.Length < 4 || values.Length > MaximumPointValues || values.Length % 2 != 0)
           throw new InvalidDataException("Catalogue artwork points are invalid.");
         shape.Points = new PointF[values.Length / 2];
         for (var index = 0; index < values.Length; index += 2)

@@ -25,7 +25,7 @@ namespace Versus.Companion {
             Cursor = Cursors.Hand;
             AccessibleRole = AccessibleRole.ListItem;
             AccessibleName = game.DisplayName;
-            // Runs before expansion is ever set, so the description starts with the collapse hint.
+            // Runs before expansion is ever set, so the description starts with the expand hint.
             UpdateAccessibility();
             SetStyle(ControlStyles.AllPaintingInWmPaint | ControlStyles.OptimizedDoubleBuffer |
                      ControlStyles.ResizeRedraw | ControlStyles.Selectable | ControlStyles.UserPaint, true);
@@ -184,9 +184,9 @@ namespace Versus.Companion {
 
             // The dotted ring appears only when Windows asks for keyboard focus cues.
             if(Focused && ShowFocusCues) {
-                using(Pen keyboard = new Pen(tone) { DashStyle = DashStyle.Dot })
+                using(Pen focusPen = new Pen(tone) { DashStyle = DashStyle.Dot })
                 using(GraphicsPath path = Ui.Round(new Rectangle(Ui.S(4), Ui.S(4), Width - Ui.S(9), Height - Ui.S(9)), Ui.S(10)))
-                    e.Graphics.DrawPath(keyboard, path);
+                    e.Graphics.DrawPath(focusPen, path);
             }
         }
         void DrawExpanded(Graphics graphics, Color tone) {

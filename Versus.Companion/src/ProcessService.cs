@@ -101,14 +101,14 @@ namespace Versus.Companion
         {
             var file = new FileInfo(path);
             string key = file.FullName + "|" + file.Length + "|" + file.LastWriteTimeUtc.Ticks;
-            lock (Verified)
+            lock (SignatureCache)
             {
                 SignatureResult signature;
-                if (!Verified.TryGetValue(key, out signature)) Verified[key] = signature = SignatureVerifier.Verify(path);
+                if (!SignatureCache.TryGetValue(key, out signature)) SignatureCache[key] = signature = SignatureVerifier.Verify(path);
                 return signature;
             }
         }
-        private static readonly Dictionary<string, SignatureResult> Verified = new Dictionary<string, SignatureResult>(StringComparer.OrdinalIgnoreCase);
+        private static readonly Dictionary<string, SignatureResult> SignatureCache = new Dictionary<string, SignatureResult>(StringComparer.OrdinalIgnoreCase);
 
         /// <summary>Each property is read on its own, so one the OS refuses leaves the rest. Null when the process is gone.</summary>
         private static ProcessSnapshot Snapshot(Process process)

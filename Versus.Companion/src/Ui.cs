@@ -140,7 +140,7 @@ namespace Versus.Companion
             // GetLineFromCharIndex and SendMessage need a created handle; until then the bars keep
             // their current range.
             if (output == null || !output.IsHandleCreated) return;
-            bool vertical_before = vertical.Visible, horizontal_before = horizontal.Visible;
+            bool verticalWasVisible = vertical.Visible, horizontalWasVisible = horizontal.Visible;
             // The last character's line index plus one counts the lines, so empty text still
             // counts as one line.
             int lines = Math.Max(1, output.GetLineFromCharIndex(output.TextLength) + 1);
@@ -167,8 +167,8 @@ namespace Versus.Companion
             SyncScrollValues();
             // Showing or hiding a bar changes the text area, so layout is redone, except from
             // inside OnLayout, where it would recurse.
-            if (!arranging && (vertical_before != vertical.Visible
-                || horizontal_before != horizontal.Visible))
+            if (!arranging && (verticalWasVisible != vertical.Visible
+                || horizontalWasVisible != horizontal.Visible))
                 PerformLayout();
         }
 
@@ -312,8 +312,8 @@ namespace Versus.Companion
                     // Matching the screen DPI keeps point-sized fonts on the bitmap at the same
                     // size as on the control.
                     overlay.SetResolution(e.Graphics.DpiX, e.Graphics.DpiY);
-                    using (Graphics og = Graphics.FromImage(overlay))
-                        OverlayPainter.Draw(og, new Rectangle(0, 0, width - 1, height - 1),
+                    using (Graphics overlayGraphics = Graphics.FromImage(overlay))
+                        OverlayPainter.Draw(overlayGraphics, new Rectangle(0, 0, width - 1, height - 1),
                             Caption, Detail, Ui.OverlayAccent(AccentIndex));
                     using (ImageAttributes attributes = new ImageAttributes())
                     {

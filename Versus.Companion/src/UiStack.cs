@@ -77,7 +77,7 @@ namespace Versus.Companion
         }
     }
 
-    internal static class PlaceholderExtensions
+    internal static class UiSelectExtensions
     {
         /// <summary>
         /// Replaces the items and keeps the selected item, found again as an equal item or one
